@@ -704,7 +704,7 @@ public sealed class LiveSubtitleSession : IAsyncDisposable
 
         var heard = _time.GetTimestamp();
         var wav = Wav.Of(chunk.Samples, 16_000);
-        var transcript = await recognizer.TranscribeAsync(wav, prompt: null, ct).ConfigureAwait(false);
+        var transcript = await recognizer.TranscribeAsync(wav, language: null, ct).ConfigureAwait(false);
 
         var now = _time.GetTimestamp();
         // Segment times are relative to the piece. A segment at 1_200–3_500 in a piece starting at

@@ -44,7 +44,7 @@ public sealed class ModelCatalog
     {
         var models = vendor switch
         {
-            OSViewer.Core.Domain.AiVendor.Ollama =>
+            OSViewer.Core.Domain.AiVendor.SelfHosted =>
                 await OpenAiStyleAsync(AiClientFactory.ApiBase(serverUrl), apiKey, ct).ConfigureAwait(false),
             OSViewer.Core.Domain.AiVendor.OpenAi =>
                 await OpenAiStyleAsync(openAiBase, apiKey, ct).ConfigureAwait(false),
@@ -57,8 +57,8 @@ public sealed class ModelCatalog
             _ => [],
         };
 
-        // Ollama's list is kept whole; every other vendor's list is filtered by name for the job.
-        var kept = vendor == OSViewer.Core.Domain.AiVendor.Ollama ? models : models.Where(m => Fits(vendor, m.Id, use));
+        // A self-hosted server's list is kept whole; every other vendor's list is filtered by name for the job.
+        var kept = vendor == OSViewer.Core.Domain.AiVendor.SelfHosted ? models : models.Where(m => Fits(vendor, m.Id, use));
         // Creation rank comes first, then release number, then the id in ordinal order, so equal
         // ranks still sort the same way every time. Gemini reports no creation time (all 0), so
         // its order rests on the release number: "gemini-2.5-flash" comes before
@@ -133,11 +133,11 @@ public sealed class ModelCatalog
         // Matching ignores case.
         var lower = id.ToLowerInvariant();
         // This exclusion applies to every vendor and every use. For example, "gpt-4o-mini-tts" is
-        // never offered, even for playback.
+        // never offered, even for one step.
         if (NotChat.Any(lower.Contains)) return false;
         var transcribes = lower.Contains("transcribe") || lower.Contains("whisper");
 
-        // OpenAI: Speech needs "transcribe" or "whisper" in the name, and Playback needs "audio".
+        // OpenAI: Speech needs "transcribe" or "whisper" in the name, and OneStep needs "audio".
         // Other uses need "gpt-" or "o" plus a digit, and neither a transcription nor an audio
         // model. Gemini needs the "gemini" prefix. Other vendors keep everything except
         // transcription models.
@@ -146,7 +146,7 @@ public sealed class ModelCatalog
             OSViewer.Core.Domain.AiVendor.OpenAi => use switch
             {
                 ModelUse.Speech => transcribes,
-                ModelUse.Playback => lower.Contains("audio"),
+                ModelUse.OneStep => lower.Contains("audio"),
                 _ => !transcribes && !lower.Contains("audio")
                 && (lower.StartsWith("gpt-", StringComparison.Ordinal) || OpenAiReasoningName.IsMatch(lower)),
             },

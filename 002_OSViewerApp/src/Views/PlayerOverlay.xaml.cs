@@ -131,9 +131,9 @@ public partial class PlayerOverlay : Window
         PipButton.Click += (_, _) => _player.TogglePip();
         TopmostButton.Click += (_, _) => _player.ToggleAlwaysOnTop();
         PreviousButton.Click += (_, _) => _player.Previous();
-        RewindButton.Click += (_, _) => _player.SeekBy(-1, hold: false);
+        RewindButton.Click += (_, _) => _player.SeekBy(-1, repeat: false);
         PlayButton.Click += (_, _) => _player.TogglePause();
-        ForwardButton.Click += (_, _) => _player.SeekBy(1, hold: false);
+        ForwardButton.Click += (_, _) => _player.SeekBy(1, repeat: false);
         NextButton.Click += (_, _) => _player.Next();
         JumpButton.Click += (_, _) => _player.ShowJumpGrid();
         SubtitleButton.Click += (_, _) => _player.ShowSubtitleMenu();

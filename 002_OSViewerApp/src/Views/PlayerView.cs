@@ -9,6 +9,7 @@ using OSViewer.Ai;
 using OSViewer.App.Mpv;
 using OSViewer.App.Player;
 using OSViewer.App.Services;
+using OSViewer.App.Windows;
 using OSViewer.Core.Domain;
 using OSViewer.Core.UseCases;
 
@@ -152,11 +153,11 @@ public sealed partial class PlayerView : UserControl, IPage
             // The player and overlay are only assigned at the end: a view closed during the
             // await above must not find them half built.
             var mpv = CreatePlayer();
-            var overlay = new PlayerOverlay(this, mpv);
+            var overlay = new PlayerOverlay(this, Window);
 
-            _subtitles = new SubtitleManager(mpv, _videoHost.VideoHost, _videoHost.OSD, Services.Font,
-                () => { ApplySubtitleStyle(); UpdateTickRate(); },
-                _ => Dispatcher.BeginInvoke(OnLiveSelectionChanged));
+            _subtitles = new SubtitleManager(mpv, Services.Subtitles, Services.Settings, Services.SubtitleDirectory,
+                Services.Log, Services.TrackBackground);
+            _subtitles.LiveSelectionChanged += _ => Dispatcher.BeginInvoke(OnLiveSelectionChanged);
 
             Window.LocationChanged += OnWindowMoved;
             Window.StateChanged += OnWindowMoved;
@@ -166,6 +167,9 @@ public sealed partial class PlayerView : UserControl, IPage
             _mpv = mpv;
             _overlay = overlay;
             TrackOverlay();
+            // The window showed this page before the overlay existed, so that OnShown found nothing.
+            if (ReferenceEquals(Window.CurrentPage, this))
+                OnShown();
 
             // An empty queue shows the error with the player already built, so OnClosed has
             // everything to release.
@@ -616,7 +620,7 @@ public sealed partial class PlayerView : UserControl, IPage
         {
             // The previous item is already stopped and _index points at this entry when it is
             // handed off.
-            Opener.Open(Window, _source, _directory, file);
+            Opener.Open(Window, _source, _directory, file, _siblings);
             return;
         }
 
@@ -1440,8 +1444,8 @@ public sealed partial class PlayerView : UserControl, IPage
 
         var key = error.Kind switch
         {
-            LiveSubtitleErrorKind.UnsupportedAudio => "live_subtitles_unsupported_audio",
-            LiveSubtitleErrorKind.InvalidCredentials => "live_subtitles_error_key",
+            LiveSubtitleErrorKind.AudioNotSupported => "live_subtitles_unsupported_audio",
+            LiveSubtitleErrorKind.Unauthorized => "live_subtitles_error_key",
             LiveSubtitleErrorKind.NotFound => "live_subtitles_error_not_found",
             LiveSubtitleErrorKind.RateLimited => "live_subtitles_error_limit",
             LiveSubtitleErrorKind.Timeout => "live_subtitles_error_timeout",

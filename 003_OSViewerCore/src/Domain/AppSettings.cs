@@ -1,19 +1,5 @@
 namespace OSViewer.Core.Domain;
 
-public enum ResumeMode
-{
-    Off,
-    Ask,
-    Auto,
-}
-
-public enum SortOrder
-{
-    Name,
-    Size,
-    Modified,
-}
-
 /// <summary>
 /// User preferences: subtitle display (scale, encoding, color, background, border, position)
 /// and the player's seek step and resume behaviour.
@@ -69,7 +55,7 @@ public sealed record AppSettings
     public double SubtitleBorder { get; init; } = 3.0;
     public int SubtitleMargin { get; init; } = 36;
     /// <summary>
-    /// No initializer, so this starts at the enum's zero value, as ResumeMode below starts at Off.
+    /// No initializer, so this starts at the enum's zero value, as ResumeMode below starts at Ask.
     /// </summary>
     public SubtitlePosition SubtitlePosition { get; init; }
     public bool KeepAssStyle { get; init; } = true;
@@ -81,7 +67,7 @@ public sealed record AppSettings
     public ResumeMode ResumeMode { get; init; }
     public bool AutoPlayNext { get; init; } = true;
     public bool ShowAllFiles { get; init; }
-    public SortOrder SortOrder { get; init; } = SortOrder.Name;
+    public SortOrder SortOrder { get; init; } = SortOrder.NameAsc;
     public double TextScale { get; init; } = 1.0;
 
     /// <summary>Color/look tweaks for the picture; neutral by default.</summary>

@@ -29,8 +29,10 @@ public static class ExtraKeys
 public enum FailureReason
 {
     /// <summary>인증(로그인·비밀번호·토큰) 실패.</summary>
-    Auth,
+    AuthenticationFailed,
     Unreachable,
+    /// <summary>An open connection dropped.</summary>
+    ConnectionLost,
     Timeout,
     NotFound,
     AccessDenied,
@@ -56,7 +58,7 @@ public enum LiveSubtitleMode
     TwoStep,
 }
 
-public enum MediaKind { Folder, Video, Audio, Image, Pdf, Text, Subtitle, Other }
+public enum MediaKind { Folder, Video, Audio, Image, Document, Text, Subtitle, Other }
 
 /// <summary>
 /// Ask is the zero value, so an unset ResumeMode means Ask.
@@ -92,6 +94,7 @@ public enum SourceType
     Ftp,
     WebDav,
     Dlna,
+    Http,
 }
 
 public enum SubtitlePosition
@@ -102,7 +105,7 @@ public enum SubtitlePosition
 
 public enum SubtitlePriority
 {
-    SubtitlesFirst,
+    VideoFirst,
     AiFirst,
     Manual,
 }

@@ -2,15 +2,6 @@ using System.Collections.Immutable;
 
 namespace OSViewer.Core.Domain;
 
-public enum SourceType
-{
-    Local,
-    Smb,
-    Sftp,
-    Ftp,
-    WebDav,
-}
-
 public static class SourceTypes
 {
     /// <summary>The port each protocol conventionally serves on.</summary>

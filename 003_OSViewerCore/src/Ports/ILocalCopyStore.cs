@@ -7,7 +7,7 @@ public interface ILocalCopyStore
     /// <summary>
     /// Progress defaults to null, so callers may skip progress reports entirely.
     /// </summary>
-    Task<string> ObtainAsync(Source source, FileEntry file, IProgress<(long, long)>? progress = null, CancellationToken ct = default);
+    Task<string> ObtainAsync(Source source, FileEntry file, IProgress<(long Done, long Total)>? progress = null, CancellationToken ct = default);
     long Size();
     void Clear();
 }

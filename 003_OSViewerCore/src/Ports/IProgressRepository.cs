@@ -4,7 +4,7 @@ namespace OSViewer.Core.Ports;
 
 public interface IProgressRepository
 {
-    PlaybackProgress Get(long sourceId, string path);
+    PlaybackProgress? Get(long sourceId, string path);
     void Save(PlaybackProgress progress);
     IReadOnlyList<PlaybackProgress> Recent(int limit);
     /// <summary>

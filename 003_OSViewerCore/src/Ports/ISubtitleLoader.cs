@@ -9,5 +9,5 @@ public interface ISubtitleLoader
     /// <summary>
     /// Encoding is chosen at parse time, so bytes read once can be reparsed.
     /// </summary>
-    IReadOnlyList<SubtitleTrack> Parse(byte[] bytes, FileEntry file, string encoding);
+    IReadOnlyList<SubtitleTrack> Parse(byte[] bytes, FileEntry file, string? encoding);
 }

@@ -8,5 +8,5 @@ public interface ITextDecoding
     /// <summary>
     /// Interprets raw bytes as text. <paramref name="length"/> is how many of them count.
     /// </summary>
-    string Decode(byte[] bytes, int length, string encoding);
+    string Decode(byte[] bytes, int length, string? encoding);
 }

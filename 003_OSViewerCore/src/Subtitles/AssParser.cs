@@ -102,6 +102,6 @@ public static class AssParser {
                 i++;
             } else if (!drawing) sb.Append(c);
         }
-        return SubtitleHtml.Sanitize(sb.ToString(), allowColor: true);
+        return SubtitleHtml.Sanitize(sb.ToString(), newlineAsBreak: true);
     }
 }

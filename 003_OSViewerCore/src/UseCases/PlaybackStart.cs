@@ -11,7 +11,7 @@ namespace OSViewer.Core.UseCases;
 /// each asked once, instead of every property of the player asking on its own.
 /// </summary>
 public sealed record PlaybackStart(
-    string LocalPath,
+    string? LocalPath,
     ResumeStart Resume,
     long SubtitleOffsetMs,
     VideoDecoder Decoder,

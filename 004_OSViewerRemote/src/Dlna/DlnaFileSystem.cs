@@ -41,10 +41,10 @@ public sealed partial class DlnaFileSystem : IFileSystem
 
         // "0" is the ContentDirectory root container's ObjectID. A size of -1 means unknown.
         Root = new FileEntry(
-            name: source.DisplayName,
-            path: "0",
-            isDirectory: true,
-            size: -1, lastWriteTimeUtc: 0, mimeType: null, isFile: false);
+            Name: source.DisplayName,
+            Path: "0",
+            IsDirectory: true,
+            Size: -1, Modified: 0, MimeType: null, Hidden: false);
     }
 
     public FileEntry Root { get; }
@@ -87,7 +87,7 @@ public sealed partial class DlnaFileSystem : IFileSystem
         // The res URI comes from the server's DIDL, so never fetch a host we
         // have not discovered.
         if (!DidlParser.IsAllowedUrl(file.Path, _controlHost))
-            throw new SourceException(FailureReason.FileNotFound, file.Path);
+            throw new SourceException(FailureReason.NotFound, file.Path);
 
         using var request = new HttpRequestMessage(HttpMethod.Get, file.Path);
         // An open-ended range, "bytes=offset-", requests everything from the offset onward.
@@ -164,7 +164,7 @@ public sealed partial class DlnaFileSystem : IFileSystem
         HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden =>
             new SourceException(FailureReason.AuthenticationFailed, $"HTTP {(int)code}"),
         HttpStatusCode.NotFound =>
-            new SourceException(FailureReason.FileNotFound, $"HTTP {(int)code}"),
-        _ => new SourceException(FailureReason.ProtocolError, $"HTTP {(int)code}"),
+            new SourceException(FailureReason.NotFound, $"HTTP {(int)code}"),
+        _ => new SourceException(FailureReason.Protocol, $"HTTP {(int)code}"),
     };
 }

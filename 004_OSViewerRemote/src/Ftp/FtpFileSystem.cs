@@ -94,8 +94,8 @@ public sealed partial class FtpFileSystem : IFileSystem
                         IsDirectory: isDirectory,
                         Size: isDirectory || isLink ? -1 : item.Size,
                         Modified: EpochTime.Millis(item.Modified),
-                        Extra: null,
-                        Readable: false));
+                        MimeType: null,
+                        Hidden: false));
 
                     // Listings past 50000 entries are cut off without any error, and the
                     // enumeration is stopped.
@@ -179,7 +179,7 @@ public sealed partial class FtpFileSystem : IFileSystem
             // the source (BACKEND.md §4.1.2).
             _browser = null;
             Disconnect(client);
-            throw new SourceException(FailureReason.Disconnected, "Connection closed");
+            throw new SourceException(FailureReason.ConnectionLost, "Connection closed");
         }
 
         return client;
@@ -193,7 +193,7 @@ public sealed partial class FtpFileSystem : IFileSystem
     {
         if (_closed)
         {
-            throw new SourceException(FailureReason.Disconnected, "Connection closed");
+            throw new SourceException(FailureReason.ConnectionLost, "Connection closed");
         }
 
         // A blank or whitespace-only user name logs in anonymously as "anonymous" with "guest@".
@@ -330,7 +330,7 @@ public sealed partial class FtpFileSystem : IFileSystem
             switch (current)
             {
                 case FtpAuthenticationException:
-                    return new SourceException(FailureReason.Auth, current.Message, e);
+                    return new SourceException(FailureReason.AuthenticationFailed, current.Message, e);
                 case FtpCommandException command:
                     return new SourceException(ReasonOf(command.CompletionCode), command.Message, e);
                 case FtpMissingObjectException:
@@ -349,9 +349,9 @@ public sealed partial class FtpFileSystem : IFileSystem
     internal static FailureReason ReasonOf(string? code) => code switch
     {
         "550" => FailureReason.NotFound,
-        "530" or "532" => FailureReason.Denied,
-        "421" => FailureReason.Disconnected,
-        _ => FailureReason.Other
+        "530" or "532" => FailureReason.AuthenticationFailed,
+        "421" => FailureReason.ConnectionLost,
+        _ => FailureReason.Unknown
     };
 
     /// <summary>

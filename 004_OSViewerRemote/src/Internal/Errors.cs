@@ -13,7 +13,7 @@ internal static class Errors
         SourceException.From(error);
 
     /// <summary>
-    /// Every socket-level failure is collapsed into <see cref="FailureReason.Connection"/> rather than surfaced as <see cref="FailureReason.Io"/>: what a user does with them is the same — reconnect — and "unreachable" / "unknown" are reserved for a connection that never completed or that never told us why it ended.
+    /// Every socket-level failure is collapsed into <see cref="FailureReason.ConnectionLost"/> rather than surfaced as <see cref="FailureReason.Unknown"/>: what a user does with them is the same — reconnect — and "unreachable" / "unknown" are reserved for a connection that never completed or that never told us why it ended.
     ///
     /// Cancellation is excluded even when it surfaces as a dropped socket. Teardown routinely races a cancelled request: the provider disposes a client the cancelled operation is still using, and the in-flight read fails; a cancellation anywhere in the chain is therefore not reported as a dropped link.
     /// </summary>

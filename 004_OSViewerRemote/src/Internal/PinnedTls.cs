@@ -58,7 +58,7 @@ internal sealed class PinnedTls
         var presented = Interlocked.Exchange(ref _rejected, null);
         return presented == null
             ? null
-            : new SourceException(FailureReason.Untrusted, cause: cause, trustFingerprint: presented);
+            : new SourceException(FailureReason.UntrustedCertificate, cause: cause, trustFingerprint: presented);
     }
 
     /// <summary>Colon-separated uppercase, the form shown to the user and keyed in Settings.</summary>

@@ -59,7 +59,7 @@ public sealed partial class LocalFileSystem : IFileSystem
             if (string.IsNullOrEmpty(path) || !Directory.Exists(path) || !seen.Add(path)) return;
             // Index is the 1-based position among entries actually added, so skipped paths leave
             // no gaps.
-            result.Add(new FileEntry(name, path, true) { Index = result.Count + 1 });
+            result.Add(new FileEntry(name, path, true) { FixedOrder = result.Count + 1 });
         }
         Add(labels.Videos, Environment.GetFolderPath(Environment.SpecialFolder.MyVideos));
         Add(labels.Music, Environment.GetFolderPath(Environment.SpecialFolder.MyMusic));
@@ -157,12 +157,12 @@ public sealed partial class LocalFileSystem : IFileSystem
             return result;
         }
         catch (OperationCanceledException) { throw; }
-        catch (UnauthorizedAccessException e) { throw new SourceException(FailureReason.Permission, path, e); }
+        catch (UnauthorizedAccessException e) { throw new SourceException(FailureReason.AccessDenied, path, e); }
         catch (Exception e) when (e is IOException or System.Security.SecurityException)
         {
             // An I/O error on a directory that still exists is reported as Permission. Only a
             // vanished directory becomes NotFound.
-            throw new SourceException(Directory.Exists(path) ? FailureReason.Permission : FailureReason.NotFound, path, e);
+            throw new SourceException(Directory.Exists(path) ? FailureReason.AccessDenied : FailureReason.NotFound, path, e);
         }
     }
 
@@ -172,8 +172,8 @@ public sealed partial class LocalFileSystem : IFileSystem
         IsDirectory: info is DirectoryInfo,
         // Directories carry no size.
         Size: info is DirectoryInfo ? -1 : SafeLength(info as FileInfo),
-        ModifiedAt: EpochTime.Millis(info.LastWriteTimeUtc),
-        IsHidden: (info.Attributes & (FileAttributes.Hidden | FileAttributes.System)) != 0);
+        Modified: EpochTime.Millis(info.LastWriteTimeUtc),
+        Hidden: (info.Attributes & (FileAttributes.Hidden | FileAttributes.System)) != 0);
 
     /// <summary>
     /// Length can throw if the file disappears between enumeration and this call. -1 means unknown,
@@ -206,8 +206,8 @@ public sealed partial class LocalFileSystem : IFileSystem
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             throw new SourceException(
-                e is UnauthorizedAccessException ? FailureReason.Permission :
-                File.Exists(file.Path) ? FailureReason.Permission : FailureReason.NotFound,
+                e is UnauthorizedAccessException ? FailureReason.AccessDenied :
+                File.Exists(file.Path) ? FailureReason.AccessDenied : FailureReason.NotFound,
                 file.Path, e);
         }
     }

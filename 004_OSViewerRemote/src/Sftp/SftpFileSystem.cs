@@ -54,7 +54,7 @@ public sealed class SftpFileSystem : IFileSystem
     private volatile HostKey? _acceptedHostKey;
 
     public Task<IReadOnlyList<FileEntry>> ListAsync(FileEntry directory, CancellationToken ct = default) =>
-        WithReconnect(async client =>
+        WithReconnect<IReadOnlyList<FileEntry>>(async client =>
         {
             // Home resolves to the folder seen on the first connection, else the current working
             // directory.
@@ -91,7 +91,7 @@ public sealed class SftpFileSystem : IFileSystem
         }, ct);
 
     public Task<Stream> OpenReadAsync(FileEntry file, long offset, CancellationToken ct = default) =>
-        WithReconnect(async client =>
+        WithReconnect<Stream>(async client =>
         {
             SftpFileStream remote = await client.OpenAsync(file.Path, FileMode.Open, FileAccess.Read, ct).ConfigureAwait(false);
             // If the seek fails, the remote file is closed before rethrowing so its handle is not
@@ -133,7 +133,7 @@ public sealed class SftpFileSystem : IFileSystem
             client = _client;                 // another caller may have connected while we waited
             if (client is { IsConnected: true }) return client;
             // Checked under the semaphore so no connection starts after Dispose.
-            if (_closed) throw new SourceException(FailureReason.Offline, "Connection closed");
+            if (_closed) throw new SourceException(FailureReason.ConnectionLost, "Connection closed");
 
             Disconnect(_client);
             _client = null;
@@ -163,13 +163,13 @@ public sealed class SftpFileSystem : IFileSystem
                 // Reported as a mismatch only when Verify refused a key during this attempt;
                 // cancellation keeps its own exception type.
                 if (_rejectedHostKey is { } received && e is not OperationCanceledException)
-                    throw new SourceException(FailureReason.HostKeyMismatch, null, e, received);
+                    throw new SourceException(FailureReason.HostKeyChanged, null, e, received);
                 throw;
             }
 
             // Dispose may have run while connecting; storing the new client after that would leave
             // it open with nothing to dispose it.
-            if (_closed) { Disconnect(candidate); throw new SourceException(FailureReason.Offline, "Connection closed"); }
+            if (_closed) { Disconnect(candidate); throw new SourceException(FailureReason.ConnectionLost, "Connection closed"); }
             // Set from the first successful connection only, so "~" keeps meaning the same folder
             // across reconnects.
             _home ??= fresh.WorkingDirectory;
@@ -247,13 +247,13 @@ public sealed class SftpFileSystem : IFileSystem
     private SourceException Map(Exception e) => e switch
     {
         SourceException              s when s is not null   => s,
-        Renci.SshNet.Common.SshAuthenticationException      => new SourceException(FailureReason.Auth,             null, e),
+        Renci.SshNet.Common.SshAuthenticationException      => new SourceException(FailureReason.AuthenticationFailed,            null, e),
         SftpPathNotFoundException                          => new SourceException(FailureReason.NotFound,         null, e),
-        SftpPermissionDeniedException                    => new SourceException(FailureReason.PermissionDenied, null, e),
+        SftpPermissionDeniedException                    => new SourceException(FailureReason.AccessDenied,     null, e),
         SshOperationTimeoutException                      => new SourceException(FailureReason.Timeout,         null, e),
         SshConnectionException                                => _rejectedHostKey is { } received
-                                                             ? new SourceException(FailureReason.HostKeyMismatch, null, e, received)
-                                                             : new SourceException(FailureReason.Offline,         null, e),
+                                                             ? new SourceException(FailureReason.HostKeyChanged, null, e, received)
+                                                             : new SourceException(FailureReason.ConnectionLost,         null, e),
         _                                                    => Errors.ToSourceException(e)
     };
 

@@ -38,7 +38,7 @@ public sealed partial class SmbFileSystem : IFileSystem
         // A path of share and docs is named "docs", and the bare root takes the source's display
         // name.
         Root = new FileEntry(segments.Count > 0 ? segments[^1] : source.DisplayName, path,
-                             IsDirectory: true, Size: -1, ModifiedMillis: 0);
+                             IsDirectory: true, Size: -1, Modified: 0);
     }
 
     /// <summary>
@@ -82,7 +82,7 @@ public sealed partial class SmbFileSystem : IFileSystem
                         isDirectory,
                         isDirectory ? -1 : entry.EndOfFile,
                         EpochTime.Millis(entry.LastWriteTime),
-                        IsHidden: hidden));
+                        Hidden: hidden));
                     // A listing is capped at 50,000 entries, and anything past that is left out
                     // without an error.
                     if (results.Count >= 50000) break;
@@ -113,7 +113,7 @@ public sealed partial class SmbFileSystem : IFileSystem
             }
             catch (Exception e) when (!Errors.IsConnectionLoss(e))
             {
-                throw new SourceException(FailureReason.ProtocolError, null, e);
+                throw new SourceException(FailureReason.Protocol, null, e);
             }
             // A failed enumeration on a dropped connection is reported as a lost connection, not
             // as a protocol error.
@@ -121,11 +121,11 @@ public sealed partial class SmbFileSystem : IFileSystem
         }
         if (status != NTStatus.STATUS_SUCCESS || shares is null)
         {
-            throw new SourceException(FailureReason.ProtocolError, status.ToString());
+            throw new SourceException(FailureReason.Protocol, status.ToString());
         }
         return shares
             .Where(name => !name.EndsWith('$')) // hidden administrative shares
-            .Select(name => new FileEntry(name, "/" + name, IsDirectory: true, Size: -1, ModifiedMillis: 0))
+            .Select(name => new FileEntry(name, "/" + name, IsDirectory: true, Size: -1, Modified: 0))
             .ToList();
     }
 
@@ -318,7 +318,7 @@ public sealed partial class SmbFileSystem : IFileSystem
             [typeof(IPAddress), typeof(SMBTransportType), typeof(int)]);
         if (connect is null)
         {
-            throw new SourceException(FailureReason.UnsupportedServer,
+            throw new SourceException(FailureReason.Unsupported,
                 $"SMB port {port} is not supported");
         }
         var address = ResolveAddress(_source.Host.Trim());
@@ -465,7 +465,7 @@ public sealed partial class SmbFileSystem : IFileSystem
             NTStatus.STATUS_OBJECT_PATH_NOT_FOUND or
             NTStatus.STATUS_BAD_NETWORK_NAME or
             NTStatus.STATUS_NOT_FOUND => FailureReason.NotFound,
-            NTStatus.STATUS_NOT_SUPPORTED => FailureReason.UnsupportedServer,
+            NTStatus.STATUS_NOT_SUPPORTED => FailureReason.Unsupported,
             _ => FailureReason.Unknown,
         };
         // The message carries the status, with the path appended when there is one.

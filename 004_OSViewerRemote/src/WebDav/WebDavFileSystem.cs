@@ -166,7 +166,7 @@ public sealed class WebDavFileSystem : IFileSystem, IDisposable
             await using var body = new LimitedStream(stream, MaxPropfindBytes);
             // One more than the list cap, because the collection itself is among the responses: 50
             // 000 children plus itself makes 50 001.
-            var items = await PropfindParser.ParseAsync(body, maxEntries: 50_001, timeout.Token)
+            var items = await PropfindParser.ParseAsync(body, limit: 50_001, timeout.Token)
                 .ConfigureAwait(false);
             var list = new List<FileEntry>(items.Count);
             foreach (var item in items)
@@ -409,7 +409,7 @@ public sealed class WebDavFileSystem : IFileSystem, IDisposable
                 var address = (socket.RemoteEndPoint as IPEndPoint)?.Address;
                 if (address is null || !HomeNetwork.IsHomeNetwork(address))
                 {
-                    throw new SourceException(FailureReason.TlsRequired, "HTTPS required: " + context.DnsEndPoint.Host);
+                    throw new SourceException(FailureReason.InsecureConnection, "HTTPS required: " + context.DnsEndPoint.Host);
                 }
             }
             // The stream owns the socket, so closing the connection closes the socket; the catch
@@ -426,7 +426,7 @@ public sealed class WebDavFileSystem : IFileSystem, IDisposable
     private static SourceException HttpError(HttpStatusCode code) => code switch
     {
         HttpStatusCode.Unauthorized => new SourceException(FailureReason.AuthenticationFailed, "HTTP 401"),
-        HttpStatusCode.Forbidden => new SourceException(FailureReason.Permission, "HTTP 403"),
+        HttpStatusCode.Forbidden => new SourceException(FailureReason.AccessDenied, "HTTP 403"),
         HttpStatusCode.NotFound => new SourceException(FailureReason.NotFound, "HTTP 404"),
         HttpStatusCode.MethodNotAllowed or HttpStatusCode.NotImplemented => new SourceException(
             FailureReason.Unsupported, $"HTTP {(int)code}"),
