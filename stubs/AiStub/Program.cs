@@ -28,12 +28,11 @@ app.Map("/{**path}", async (HttpRequest req, string? path) =>
                     ["supportedGenerationMethods"] = new JsonArray(m.Method),
                 }).ToArray()),
             });
-        var listed = vendor.Contains("anthropic") ? Claude.Take(Limit("limit")).Select(id => (id, 0L))
-            : (vendor.Contains("x.ai") ? Grok : vendor.Length > 0 ? OpenAi : SelfHosted).Select(m => (m.Id, m.Created));
-        return Results.Json(new JsonObject
-        {
-            ["data"] = new JsonArray(listed.Select(m => (JsonNode)new JsonObject { ["id"] = m.Item1, ["created"] = m.Item2 }).ToArray()),
-        });
+        var listed = vendor.Contains("anthropic")
+            ? Claude.Take(Limit("limit")).Select(id => new JsonObject { ["id"] = id })
+            : (vendor.Contains("x.ai") ? Grok : vendor.Length > 0 ? OpenAi : SelfHosted)
+                .Select(m => new JsonObject { ["id"] = m.Id, ["created"] = m.Created });
+        return Results.Json(new JsonObject { ["data"] = new JsonArray(listed.ToArray<JsonNode>()) });
     }
     if (!HttpMethods.IsPost(req.Method)) return Results.NotFound();
 
@@ -86,7 +85,7 @@ app.Map("/{**path}", async (HttpRequest req, string? path) =>
     if (rest.EndsWith("/chat/completions"))
         return Results.Json(new JsonObject
         {
-            ["choices"] = new JsonArray(new JsonObject { ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = answer } }),
+            ["choices"] = new JsonArray(new JsonObject { ["message"] = new JsonObject { ["content"] = answer } }),
         });
     return Results.NotFound();
 });

@@ -7,5 +7,5 @@ public interface ISpeechRecognizer
     /// <summary>
     /// Result is nullable, so callers must handle getting no transcript.
     /// </summary>
-    Task<Transcript?> TranscribeAsync(byte[] wav, string language, CancellationToken ct);
+    Task<Transcript?> TranscribeAsync(byte[] wav, string? language, CancellationToken ct);
 }
