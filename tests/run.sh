@@ -20,4 +20,8 @@ if [ -f stubs/AiStub/AiStub.csproj ]; then
 fi
 
 dotnet build OSViewer.sln -v q -nologo
-dotnet test OSViewer.sln --no-build -v q -nologo --logger "console;verbosity=normal"
+# SSDP discovery is multicast: it runs only inside the network namespace up.sh made.
+dotnet test OSViewer.sln --no-build -v q -nologo --filter "Category!=DlnaDiscovery"
+if [ -f tests/OSViewer.Remote.Tests/OSViewer.Remote.Tests.csproj ]; then
+    ip netns exec osvtest-dlna dotnet test tests/OSViewer.Remote.Tests --no-build -v q -nologo --filter "Category=DlnaDiscovery"
+fi

@@ -16,6 +16,7 @@
 #          namespace: control URL http://10.231.0.2:8200/ctl/ContentDir. Media made here:
 #          Music/tone.wav, Pictures/gray.jpg. Discovery (SSDP) must run inside the netns:
 #          ip netns exec osvtest-dlna dotnet test <project> --no-build --filter Category=DlnaDiscovery
+#          and every run outside it excludes them (--filter Category!=DlnaDiscovery).
 set -euo pipefail
 umask 022
 here=$(cd "$(dirname "$0")" && pwd)
@@ -89,12 +90,13 @@ wait_port 4445
 
 htpasswd -bc "$S/apache/htpasswd" osvtest osvpass 2> /dev/null
 openssl req -x509 -newkey ec -pkeyopt ec_paramgen_curve:prime256v1 -nodes -days 30 -subj /CN=localhost \
-    -addext 'subjectAltName=IP:127.0.0.1,DNS:localhost' -keyout "$S/tls/key.pem" -out "$S/tls/cert.pem" 2> /dev/null
+    -addext 'subjectAltName=IP:127.0.0.1,DNS:localhost' -addext basicConstraints=critical,CA:FALSE \
+    -keyout "$S/tls/key.pem" -out "$S/tls/cert.pem" 2> /dev/null
 /usr/sbin/apache2 -f "$S/apache2.conf" -k start
 wait_port 8080; wait_port 8443
 
 # DLNA: its own namespace, reached only over the veth pair; no default route, IPv6 off on the link.
-python3 - "$S/dlna" <<'PY'
+/usr/bin/python3 - "$S/dlna" <<'PY'
 import struct, sys, wave
 d = sys.argv[1]
 w = wave.open(d + '/Music/tone.wav', 'wb'); w.setnchannels(1); w.setsampwidth(2); w.setframerate(8000)
