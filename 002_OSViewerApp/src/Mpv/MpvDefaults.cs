@@ -16,8 +16,6 @@ public static class MpvDefaults
         ["load-scripts"] = "no",
         ["ytdl"] = "no",
         ["osc"] = "no",
-        ["load-stats-overlay"] = "no",
-        ["load-console"] = "no",
         ["input-default-bindings"] = "no",
         ["terminal"] = "no",
         ["load-unsafe-playlists"] = "no",
