@@ -57,7 +57,7 @@ internal sealed class AiSetupWizard(AiClientFactory ai, CancellationToken ct)
     private static string VendorDetailKey(AiVendor vendor) => vendor switch
     {
         AiVendor.Gemini => "wizard_vendor_gemini",
-        AiVendor.OpenAI => "wizard_vendor_openai",
+        AiVendor.OpenAi => "wizard_vendor_openai",
         AiVendor.Claude => "wizard_vendor_claude",
         _ => "wizard_vendor_grok"
     };
@@ -66,7 +66,7 @@ internal sealed class AiSetupWizard(AiClientFactory ai, CancellationToken ct)
     private async Task<LiveSubtitleSettings?> UseCloud(AiVendor vendor)
     {
         AiVendor? speechVendor = null;
-        if (LiveSetupPlans.ForCloud(vendor) == CloudSetup.SpeechAndBrain)
+        if (LiveSetupPlans.ForCloud(vendor) == CloudSetup.NeedsSpeechVendor)
         {
             // Only plans that need a separate voice ask this. Leaving here abandons the whole
             // setup.
@@ -111,7 +111,7 @@ internal sealed class AiSetupWizard(AiClientFactory ai, CancellationToken ct)
             pasted = pasted.Trim();
             Window.Toast(Loc.Get("wizard_connecting"), persist: false);
             IReadOnlyList<string> models;
-            try { models = await ai.ModelsAsync(AiVendor.Local, pasted, "", ModelUse.LiveTranslation, ct); }
+            try { models = await ai.ModelsAsync(AiVendor.SelfHosted, pasted, "", ModelUse.OneStep, ct); }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { return null; }
             catch (Exception error)
             {
@@ -239,7 +239,7 @@ internal sealed class AiSetupWizard(AiClientFactory ai, CancellationToken ct)
         if (await Ask("wizard_keys", message, [Option("wizard_keys_type", null)]) is null) return null;
         foreach (AiVendor vendor in missing)
         {
-            string? key = await Window.DialogHost.PromptAsync(Loc.Format("live_api_key", SettingsText.Vendor(vendor)), "", KeyPages[vendor], isSecret: true);
+            string? key = await Window.DialogHost.PromptAsync(Loc.Format("live_api_key", SettingsText.Vendor(vendor)), "", KeyPages[vendor], password: true);
             // A blank key abandons the whole setup, including keys already typed in this loop.
             if (string.IsNullOrWhiteSpace(key)) return null;
             // The key is trimmed, and it replaces any earlier key for that company.
@@ -268,7 +268,7 @@ internal sealed class AiSetupWizard(AiClientFactory ai, CancellationToken ct)
     private static readonly Dictionary<AiVendor, string> KeyPages = new()
     {
         [AiVendor.Gemini] = "aistudio.google.com/apikey",
-        [AiVendor.OpenAI] = "platform.openai.com/api-keys",
+        [AiVendor.OpenAi] = "platform.openai.com/api-keys",
         [AiVendor.Claude] = "console.anthropic.com",
         [AiVendor.Grok] = "console.x.ai"
     };

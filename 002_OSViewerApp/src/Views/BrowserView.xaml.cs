@@ -365,8 +365,8 @@ public partial class BrowserView : IPage
                 if (!row.Entry.IsDirectory)
                 {
                     row.SetProgress(progress.GetValueOrDefault(row.Entry.Path));
-                    // Only images carry thumbnails, matching the filter in ThumbnailsOf.
-                    if (row.Entry.Kind == MediaKind.Image)
+                    // Only videos carry thumbnails, matching the filter in ThumbnailsOf.
+                    if (row.Entry.Kind == MediaKind.Video)
                     {
                         row.SetThumbnail(thumbnails.GetValueOrDefault(row.Entry.Path));
                     }
@@ -389,7 +389,7 @@ public partial class BrowserView : IPage
         try
         {
             return Services.Thumbnails.ForFiles(sourceId,
-                entries.Where(e => !e.IsDirectory && e.Kind == MediaKind.Image).Select(e => e.Path));
+                entries.Where(e => !e.IsDirectory && e.Kind == MediaKind.Video).Select(e => e.Path));
         }
         catch (Exception x) when (x is System.IO.IOException or UnauthorizedAccessException)
         {
@@ -513,7 +513,7 @@ public partial class BrowserView : IPage
 
         // Editing the source is offered only for failures a change of its settings can cure.
         EditButton.Visibility = _source.IsSaved && SourceTypes.NeedsHost(_source.Type)
-            && failure.Reason is FailureReason.SourceUnavailable or FailureReason.CredentialsRequired
+            && failure.Reason is FailureReason.Unreachable or FailureReason.AuthenticationFailed
                                  or FailureReason.Unsupported
             ? Visibility.Visible : Visibility.Collapsed;
         RetryButton.Focus();
@@ -562,12 +562,12 @@ public partial class BrowserView : IPage
         var settings = Services.Settings.Settings;
         var sorts = new[]
         {
-            (SortOrder.NameAscending, "sort_name_asc"),
-            (SortOrder.NameDescending, "sort_name_desc"),
-            (SortOrder.NewestFirst, "sort_date_desc"),
-            (SortOrder.OldestFirst, "sort_date_asc"),
-            (SortOrder.LargestFirst, "sort_size_desc"),
-            (SortOrder.SmallestFirst, "sort_size_asc")
+            (SortOrder.NameAsc, "sort_name_asc"),
+            (SortOrder.NameDesc, "sort_name_desc"),
+            (SortOrder.DateDesc, "sort_date_desc"),
+            (SortOrder.DateAsc, "sort_date_asc"),
+            (SortOrder.SizeDesc, "sort_size_desc"),
+            (SortOrder.SizeAsc, "sort_size_asc")
         };
         var items = new List<(string Label, Func<Task> Do)>();
         foreach (var sort in sorts)

@@ -14,7 +14,7 @@ public static class Describe
     public static string Error(Exception error) => SourceException.From(error).Reason switch
     {
         FailureReason.AuthenticationFailed => Loc.Get("error_auth"),
-        FailureReason.Unreachable => Loc.Get("error_unreachable"),
+        FailureReason.Unreachable or FailureReason.ConnectionLost => Loc.Get("error_unreachable"),
         FailureReason.Timeout => Loc.Get("error_timeout"),
         FailureReason.NotFound => Loc.Get("error_not_found"),
         FailureReason.AccessDenied => Loc.Get("error_access_denied"),
@@ -22,14 +22,14 @@ public static class Describe
         FailureReason.StorageFull => Loc.Get("error_storage_full"),
         FailureReason.InsecureConnection => Loc.Get("error_insecure_connection"),
         FailureReason.Unsupported => Loc.Get("error_unsupported"),
-        FailureReason.ProtocolError => Loc.Get("error_protocol"),
+        FailureReason.Protocol => Loc.Get("error_protocol"),
         _ => Loc.Get("error_unknown")
     };
 
     /// <summary>A trust-on-first-use prompt resolved into localized title and message text.</summary>
     public static (string Title, string Message) Trust(TrustPrompt prompt) => prompt.Kind switch
     {
-        TrustPromptKind.HostKey => (Loc.Get("hostkey_title"), Loc.Format("hostkey_message", prompt.Presented)),
+        TrustPromptKind.HostKeyChanged => (Loc.Get("hostkey_title"), Loc.Format("hostkey_message", prompt.Presented)),
         TrustPromptKind.CertificateChanged => (Loc.Get("cert_changed_title"), Loc.Format("cert_changed_message", prompt.Previous ?? "", prompt.Presented)),
         _ => (Loc.Get("cert_title"), Loc.Format("cert_message", prompt.Presented))
     };

@@ -38,7 +38,7 @@ public sealed class EditSourceView : UserControl, IPage
 
     private static AppServices Services => App.Services;
 
-    public EditSourceView(SourceType type, Source? original)
+    public EditSourceView(SourceType type, Source? original = null)
     {
         Focusable = false;          // keyboard focus reaches into form fields
         // When editing, the stored type wins over the type passed in.

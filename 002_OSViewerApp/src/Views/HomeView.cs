@@ -2,7 +2,6 @@ using OSViewer.App.Controls;
 using OSViewer.App.Services;
 using OSViewer.Core.Domain;
 using OSViewer.Remote;
-using OSViewer.Remote.Management;
 using Path = System.IO.Path;
 
 namespace OSViewer.App.Views;

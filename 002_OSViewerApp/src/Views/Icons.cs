@@ -19,7 +19,7 @@ public static class Icons
     /// </summary>
     public static Geometry Of(MediaKind kind) => Get(kind switch
     {
-        MediaKind.Directory => "folder",
+        MediaKind.Folder => "folder",
         MediaKind.Video => "movie",
         MediaKind.Audio => "music",
         MediaKind.Image => "image",

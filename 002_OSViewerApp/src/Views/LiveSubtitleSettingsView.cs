@@ -105,7 +105,7 @@ public sealed class LiveSubtitleSettingsView : UserControl, IPage
         });
         yield return EndpointRow("one_step_url", s.OneStep, "live_server_url", s.OneStepUrl,
             url => UpdateLive(x => x with { OneStepUrl = url }));
-        yield return ModelRow("one_step_model", "live_model", s.OneStep, s.OneStepUrl, ModelUse.SpeechTranslation,
+        yield return ModelRow("one_step_model", "live_model", s.OneStep, s.OneStepUrl, ModelUse.OneStep,
             s.OneStepModel, s.OneStep.DefaultOneStepModel(), model => UpdateLive(x => x with { OneStepModel = model }));
     }
 
@@ -123,7 +123,7 @@ public sealed class LiveSubtitleSettingsView : UserControl, IPage
         // A vendor with no default speech model gets no model row.
         if (s.Speech.DefaultSpeechModel().Length > 0)
         {
-            yield return ModelRow("speech_model", "live_speech_model", s.Speech, s.SpeechUrl, ModelUse.Transcription,
+            yield return ModelRow("speech_model", "live_speech_model", s.Speech, s.SpeechUrl, ModelUse.Speech,
                 s.SpeechModel, s.Speech.DefaultSpeechModel(), model => UpdateLive(x => x with { SpeechModel = model }));
         }
 
@@ -140,7 +140,7 @@ public sealed class LiveSubtitleSettingsView : UserControl, IPage
                 url => UpdateLive(x => x with { TranslationUrl = url }));
         }
 
-        yield return ModelRow("translation_model", "live_translation_model", s.Translation, s.TranslationUrl, ModelUse.Completions,
+        yield return ModelRow("translation_model", "live_translation_model", s.Translation, s.TranslationUrl, ModelUse.Translation,
             s.TranslationModel, s.Translation.DefaultTranslationModel(),
             model => UpdateLive(x => x with { TranslationModel = model }));
     }
@@ -347,18 +347,18 @@ public sealed class LiveSubtitleSettingsView : UserControl, IPage
     }
 
     /// <summary>
-    /// Any value other than Ai or Manual is labelled as subtitles.
+    /// Any value other than AiFirst or Manual is labelled as subtitles.
     /// </summary>
     static string PriorityLabel(SubtitlePriority priority) => Loc.Get(priority switch
     {
-        SubtitlePriority.Ai => "live_priority_ai",
+        SubtitlePriority.AiFirst => "live_priority_ai",
         SubtitlePriority.Manual => "live_priority_manual",
         _ => "live_priority_subtitles"
     });
 
     static string PriorityDetail(SubtitlePriority priority) => Loc.Get(priority switch
     {
-        SubtitlePriority.Ai => "live_priority_ai_detail",
+        SubtitlePriority.AiFirst => "live_priority_ai_detail",
         SubtitlePriority.Manual => "live_priority_manual_detail",
         _ => "live_priority_subtitles_detail"
     });

@@ -10,12 +10,12 @@ public static class Opener
     /// <summary>Open a file with the view matching its kind; text files open as a text view.
     /// <paramref name="forceText"/> makes a media or document file open as plain text instead.</summary>
     public static void Open(MainWindow window, Source source, FileEntry directory, FileEntry file,
-        IReadOnlyList<FileEntry> siblings, bool forceText = false, bool replace = false)
+        IReadOnlyList<FileEntry>? siblings = null, bool forceText = false, bool replace = false)
     {
         // forceText skips the kind check entirely. Kinds with no matching view produce null.
         FrameworkElement? view = forceText ? new TextView(source, directory, file) : file.Kind switch
         {
-            MediaKind.Video or MediaKind.Audio => new PlayerView(source, directory, file, siblings),
+            MediaKind.Video or MediaKind.Audio => new PlayerView(source, directory, file, siblings ?? [file]),
             MediaKind.Image => new ImageView(source, directory, file, siblings),
             MediaKind.Document => new PdfView(source, directory, file),
             MediaKind.Text or MediaKind.Subtitle => new TextView(source, directory, file),

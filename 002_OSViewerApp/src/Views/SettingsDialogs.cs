@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using OSViewer.App.Elements;
 using OSViewer.App.Services;
 
 namespace OSViewer.App.Views;

@@ -8,14 +8,13 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
-using OSViewer.App.Elements;
 using OSViewer.App.Services;
 
 namespace OSViewer.App.Views;
 
 public abstract record SettingRow;
 public sealed record SettingHeader(string Title) : SettingRow;
-public sealed record SettingItem(string Id, string Title, string Value, Action OnClick) : SettingRow;
+public sealed record SettingItem(string Id, string Title, string Value, Action? OnClick = null) : SettingRow;
 public sealed record SettingNote(string Text) : SettingRow;
 
 /// <summary>

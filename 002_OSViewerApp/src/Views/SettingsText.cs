@@ -14,7 +14,7 @@ public static class SettingsText
     public static string Vendor(AiVendor vendor) => vendor switch
     {
         AiVendor.SelfHosted => Loc.Get("live_vendor_self_hosted"),
-        AiVendor.OpenAI => "OpenAI",
+        AiVendor.OpenAi => "OpenAI",
         AiVendor.Claude => "Claude",
         AiVendor.Gemini => "Gemini",
         AiVendor.Grok => "Grok",
@@ -33,10 +33,10 @@ public static class SettingsText
         // exception's type name.
         return classified.Kind switch
         {
-            LiveSubtitleErrorKind.NoAudio => Loc.Get("live_subtitles_error_no_audio"),
-            LiveSubtitleErrorKind.ApiKey => Loc.Get("live_subtitles_error_key"),
+            LiveSubtitleErrorKind.AudioNotSupported => Loc.Get("live_subtitles_error_no_audio"),
+            LiveSubtitleErrorKind.Unauthorized => Loc.Get("live_subtitles_error_key"),
             LiveSubtitleErrorKind.NotFound => Loc.Get("live_subtitles_error_not_found"),
-            LiveSubtitleErrorKind.RateLimit => Loc.Get("live_subtitles_error_limit"),
+            LiveSubtitleErrorKind.RateLimited => Loc.Get("live_subtitles_error_limit"),
             LiveSubtitleErrorKind.Http => $"HTTP {classified.Status}",
             LiveSubtitleErrorKind.Timeout => Loc.Get("live_subtitles_error_timeout"),
             LiveSubtitleErrorKind.Network => Loc.Get("live_subtitles_error_network"),
