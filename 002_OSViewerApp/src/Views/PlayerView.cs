@@ -154,6 +154,7 @@ public sealed partial class PlayerView : UserControl, IPage
             // await above must not find them half built.
             var mpv = CreatePlayer();
             var overlay = new PlayerOverlay(this, Window);
+            overlay.ControlsVisibilityChanged += () => { ApplySubtitleStyle(); UpdateTickRate(); };
 
             _subtitles = new SubtitleManager(mpv, Services.Subtitles, Services.Settings, Services.SubtitleDirectory,
                 Services.Log, Services.TrackBackground);
