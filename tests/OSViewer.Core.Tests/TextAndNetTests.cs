@@ -12,6 +12,7 @@ public class TextAndNetTests
     [InlineData("EFBBBF48C3A9", "auto", "en-US", "Hé")]       // UTF-8 with a BOM
     [InlineData("ED959C", "auto", "ko-KR", "한")]              // valid UTF-8 wins over the culture
     [InlineData("C7D1B1B9BEEE", "auto", "ko-KR", "한국어")]     // else the culture's code page: CP949
+    [InlineData("ED959CEAB5ADEC96", "auto", "ko-KR", "한국")]   // UTF-8 cut inside its last character
     [InlineData("93FA967B8CEA", "auto", "ja-JP", "日本語")]     // Shift_JIS
     [InlineData("C7D1B1B9BEEE", "CP949", "en-US", "한국어")]    // a named encoding, whatever the culture
     [InlineData("93FA967B8CEA", "Shift_JIS", "en-US", "日本語")]
