@@ -438,10 +438,10 @@ public sealed class LiveSubtitleSession : IAsyncDisposable
 
     /// <summary>
     /// Lines that are not speech: only punctuation and symbols, or wholly in brackets such as
-    /// "(upbeat music)".
+    /// "(upbeat music)" or "[music] (applause)"; "[music] Hello [laughs]" is speech.
     /// </summary>
     private static readonly Regex NotSpeech = new(
-        @"^(?:[\s\p{P}\p{S}]*|\s*[\[(（【].*[\])）】]\s*)\z",
+        @"^(?:[\s\p{P}\p{S}]*|(?:\s*[\[(（【][^\])）】]*[\])）】])+\s*)\z",
         RegexOptions.CultureInvariant);
 
     /// <summary>How the sound is turned into lines: <see cref="OneStep"/> turns the sound itself into
