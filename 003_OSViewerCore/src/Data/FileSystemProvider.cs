@@ -69,6 +69,9 @@ public sealed class FileSystemProvider : IFileSystemProvider
                         return current.System;
                     }
                     evict = current.System; // 접속 정보가 달라졌다 — 새 연결로 바꾼다
+                    // Forgotten before Create, which may throw, so the disposed session is never
+                    // handed out again.
+                    _open.Remove(source.Id);
                 }
 
                 var fs = factory.Create(fresh);

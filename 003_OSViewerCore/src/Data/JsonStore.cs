@@ -37,6 +37,7 @@ public abstract class JsonStore<T> where T : class
         }
         catch (JsonException) { }                  // a hand-damaged file falls back to defaults
         catch (IOException) { }
+        catch (UnauthorizedAccessException) { }    // a file this process may not read
     }
 
     protected T Value => _value;
