@@ -74,7 +74,8 @@ public sealed class SftpFileSystem : IFileSystem
                     // many links.
                     ct.ThrowIfCancellationRequested();
                     try { attrs = await client.GetAttributesAsync(path, ct).ConfigureAwait(false); }
-                    catch (SshException) { continue; }   // broken link
+                    // A broken link is skipped; a dropped connection or a timeout goes to WithReconnect.
+                    catch (SshException e) when (e is not (SshConnectionException or SshOperationTimeoutException)) { continue; }
 
                     if (attrs.IsSymbolicLink) continue;  // link chain / loop
                 }

@@ -85,9 +85,10 @@ internal sealed class SmbFileStream : ReadOnlyStream
         (byte[] Data, int Length) chunk;
         if (_ahead is { } ahead && ahead.Start == _position)
         {
-            _ahead = null;
-            // Cancellation abandons only this wait, not the read already under way.
-            chunk = await ahead.Task.WaitAsync(ct).ConfigureAwait(false);
+            // Cancellation abandons only this wait, not the read already under way, which stays
+            // tracked until it completes, so Dispose still waits for it before closing the handle.
+            try { chunk = await ahead.Task.WaitAsync(ct).ConfigureAwait(false); }
+            finally { if (ahead.Task.IsCompleted) _ahead = null; }
         }
         else
         {

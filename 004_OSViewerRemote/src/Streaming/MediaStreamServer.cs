@@ -289,8 +289,9 @@ public sealed partial class MediaStreamServer : IDisposable
             }
 
             // The deadline covers the whole header, not each read, so trickling bytes does not
-            // extend it.
-            var read = await stream.ReadAsync(buffer.AsMemory(length), deadline.Token).ConfigureAwait(false);
+            // extend it. One byte at a time, so nothing past the blank line is taken: those bytes
+            // are the next request on the connection.
+            var read = await stream.ReadAsync(buffer.AsMemory(length, 1), deadline.Token).ConfigureAwait(false);
             if (read <= 0)
             {
                 return null;
