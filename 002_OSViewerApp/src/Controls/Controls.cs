@@ -45,6 +45,9 @@ public sealed class DialogHost : Grid
             Child = _scroll,
             RenderTransformOrigin = new Point(0.5, 0.5),
             RenderTransform = new ScaleTransform(1, 1),
+            // Focusable, so a dialog with nothing of its own to focus still takes focus from the
+            // page behind it, and Escape reaches this host.
+            Focusable = true,
         };
 
         Children.Add(_scrim);

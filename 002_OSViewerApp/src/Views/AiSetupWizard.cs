@@ -94,7 +94,7 @@ internal sealed class AiSetupWizard(AiClientFactory ai, CancellationToken ct)
         int? app = await Ask("wizard_app", null, LocalApps.Select(a => (a.Name.Length > 0 ? a.Name : Loc.Get("wizard_app_other"),
             (string?)Loc.Format("wizard_app_port", a.Port.ToString(System.Globalization.CultureInfo.InvariantCulture)))).ToList());
         if (app is not { } chosen) return null;
-        (string url, string model)? server = await AskServerUrl("wizard_url", $"http://192.168.0.10:{LocalApps[chosen].Port.ToString(System.Globalization.CultureInfo.InvariantCulture)}/v1");
+        (string url, string model)? server = await AskServerUrl("wizard_url", $"http://127.0.0.1:{LocalApps[chosen].Port.ToString(System.Globalization.CultureInfo.InvariantCulture)}/v1");
         return server is { } found ? await AskHears(found.url, found.model) : null;
     }
 

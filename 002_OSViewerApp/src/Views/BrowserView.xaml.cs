@@ -21,7 +21,7 @@ public partial class BrowserView : IPage
     private readonly FileEntry? _start;
     private CancellationTokenSource? _loading;
     private readonly List<Level> _stack = [];
-    private IReadOnlyList<FileEntry> _raw = [];
+    private IReadOnlyList<FileEntry>? _raw;
     private IReadOnlyList<FileEntry> _siblings = [];
     private Exception? _prompted;
     private int _arrangeRequest;
@@ -182,6 +182,13 @@ public partial class BrowserView : IPage
             // Getting the root may block on the connection, so it runs off the UI thread.
             var start = _start ?? await Task.Run(
                 () => Services.FileSystems.Get(_source).Root);
+            // A Refresh while the root was still being fetched ran a second start; the first to
+            // finish pushes the root, and the other adds nothing.
+            if (_stack.Count > 0)
+            {
+                return;
+            }
+
             _stack.Add(new Level(start));
             Load();
         }
@@ -208,6 +215,9 @@ public partial class BrowserView : IPage
         // drop its result. Without it, a slow arrange could fill the list with the old folder's
         // rows after the new load has started.
         _arrangeRequest++;
+        // The previous folder's listing is forgotten, so a sort or filter change while this one
+        // loads has nothing of the wrong folder to show.
+        _raw = null;
         _loading?.Cancel();
         var cts = new CancellationTokenSource();
         _loading = cts;
@@ -285,8 +295,12 @@ public partial class BrowserView : IPage
         var request = ++_arrangeRequest;
         var options = Services.Settings.Settings;
         // A snapshot of the listing for the background work. _raw may be replaced before it
-        // finishes.
-        var raw = _raw;
+        // finishes. None while a folder loads: its load arranges it when done.
+        if (_raw is not { } raw)
+        {
+            return;
+        }
+
         var sourceId = _sourceId;
         var (entries, siblings, progress, thumbnails) = await Task.Run(() =>
         {

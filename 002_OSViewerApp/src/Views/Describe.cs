@@ -66,5 +66,5 @@ public static class Describe
     /// This makes the path start with exactly one joining slash, so host "nas" with path "media"
     /// reads "nas/media". An empty path adds nothing.
     /// </summary>
-    private static string PathPart(string path) => string.IsNullOrEmpty(path) ? "" : path.StartsWith('/') ? path : "/" + path;
+    private static string PathPart(string path) => string.IsNullOrEmpty(path) ? "" : "/" + path.TrimStart('/');
 }

@@ -444,7 +444,9 @@ public partial class ImageView : UserControl, IPage
 
     private void Rotate(int delta)
     {
-        if (Picture.Source is null)
+        // While the next photo loads, the picture on screen is the previous one, and its turn
+        // would be saved under the new file.
+        if (Picture.Source is null || !_loadTask.IsCompleted)
             return;
         // Keeps the angle in 0-359; for example, 0 - 90 gives 270.
         _rotation = ((_rotation + delta) % 360 + 360) % 360;

@@ -798,13 +798,15 @@ public sealed partial class PlayerView : UserControl, IPage
                 break;
 
             case "eof-reached":
-                // Handled once per file: _eof stays set until the next Open, and nothing counts
-                // before the file has loaded.
+                // Handled once per end: _eof stays set until playback leaves the end (a restart or a
+                // seek back) or the next Open, and nothing counts before the file has loaded.
                 if (value is true && _loaded && !_eof)
                 {
                     _eof = true;
                     OnPlaybackEnded();
                 }
+                else if (value is false)
+                    _eof = false;
                 break;
 
             case "paused-for-cache":
