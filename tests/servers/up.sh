@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Installs (apt-get, when missing) and starts the servers that 004_OSViewerRemote's tests run
+# Installs (apt-get, when missing) and starts the servers that OSViewer.Remote's tests run
 # against, without systemd; down.sh stops them. Run as root. State (configs made from the
 # templates beside this file, pids, logs, keys) lives in /tmp/osviewer-servers.
 # Contract for the tests:
