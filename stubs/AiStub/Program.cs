@@ -1,4 +1,4 @@
-// Stands in for OpenAI, Gemini, Claude, Grok and a self-hosted OpenAI-style server, answering only what 001_OSViewerAi sends, from the request.
+// Stands in for OpenAI, Gemini, Claude, Grok and a self-hosted OpenAI-style server, answering only what OSViewer.Ai sends, from the request.
 using System.Buffers.Binary;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
