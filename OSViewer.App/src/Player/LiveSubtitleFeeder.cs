@@ -344,9 +344,9 @@ public sealed class LiveSubtitleFeeder : IAsyncDisposable
                     long chunkStart = startMs + samples * 1000 / SampleRate;
                     // Reinterprets the bytes in place as 16-bit samples. aligned keeps the length
                     // even.
-                    var floats = MemoryMarshal.Cast<byte, short>(buffer.AsSpan(0, aligned));
-                    _session.Feed(chunkStart, floats);
-                    samples += floats.Length;
+                    var pcm = MemoryMarshal.Cast<byte, short>(buffer.AsSpan(0, aligned));
+                    _session.Feed(chunkStart, pcm);
+                    samples += pcm.Length;
                     // Never ahead of what was actually fed, so a playback position in the gap
                     // is seen as behind and repaired.
                     _fedUntilMs = startMs + samples * 1000 / SampleRate;
