@@ -1098,7 +1098,7 @@ public sealed partial class PlayerView : UserControl, IPage
         if (_mpv is null)
             return;
 
-        _mpv.Set("volume", (double)volume);
+        _mpv.Set("volume", volume);
         // Any volume change also unmutes.
         _mpv.Set("mute", false);
         _overlay?.ShowOsd(Loc.Format("pc_volume", volume), TimeSpan.FromSeconds(1));
@@ -1845,9 +1845,9 @@ public sealed partial class PlayerView : UserControl, IPage
         var picture = Services.Settings.Settings.Picture;
         // These properties are set at once on every call. Only the warmth filter goes through the
         // serialized loop below.
-        _mpv.Set("brightness", (double)picture.MpvBrightness);
-        _mpv.Set("contrast", (double)picture.MpvContrast);
-        _mpv.Set("saturation", (double)picture.MpvSaturation);
+        _mpv.Set("brightness", picture.MpvBrightness);
+        _mpv.Set("contrast", picture.MpvContrast);
+        _mpv.Set("saturation", picture.MpvSaturation);
 
         // Marked dirty before the busy check, so a call made while a command is pending is picked
         // up by the running loop.
