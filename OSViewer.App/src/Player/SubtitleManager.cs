@@ -195,7 +195,7 @@ public sealed class SubtitleManager
     /// </summary>
     private async Task<bool> AddFileAsync(SourceFile source, string encoding, bool select, int generation, CancellationToken ct)
     {
-        var file = source.File!;
+        var file = source.File;
         IReadOnlyList<OSViewer.Core.Domain.SubtitleTrack> tracks;
         try
         {

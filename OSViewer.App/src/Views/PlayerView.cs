@@ -924,9 +924,7 @@ public sealed partial class PlayerView : UserControl, IPage
         var positionMs = PositionMs;
         var durationMs = (long)(_durationSec * 1000);
 
-        var sourceId = _source.Id;
-        var directory = _directory;
-        var record = PlaybackProgress.Record(sourceId, directory, file, positionMs, durationMs, null, finished,
+        var record = PlaybackProgress.Record(_source.Id, _directory, file, positionMs, durationMs, null, finished,
             _subtitles?.DelayMs ?? 0);
         // A null record writes nothing.
         if (record is null)
