@@ -109,8 +109,9 @@ public sealed partial class AppServices : IDisposable
         directory = new SourceDirectory(Sources, _factory.Discovery,
             new JsonNameStore(Path.Combine(DataDirectory, "names.json"), logSettings));
         Directory = directory;
-        // 200L << 20 is 209,715,200 bytes (200 MiB).
-        var thumbnails = new ThumbnailStore(Path.Combine(DataDirectory, "thumbnails"), 200L << 20, 5_000);
+        // ThumbnailStore.MaxBytes is 209,715,200 bytes (200 MiB).
+        var thumbnails = new ThumbnailStore(Path.Combine(DataDirectory, "thumbnails"), ThumbnailStore.MaxBytes,
+            ThumbnailStore.MaxFiles);
         // A crash strands its in-flight capture here forever, full size, and
         // disposal may not run.
         try
@@ -127,8 +128,8 @@ public sealed partial class AppServices : IDisposable
         TextDecoding = new CultureTextDecoding(() => Loc.SystemCulture);
         Subtitles = new SubtitleLoader(FileSystems, TextDecoding, () => Loc.SystemCulture);
         ReadText = new ReadTextUseCase(FileSystems, TextDecoding, Settings);
-        // 300L << 20 is 314,572,800 bytes (300 MiB).
-        LocalCopies = new LocalCopyStore(FileSystems, CacheDirectory, 300L << 20);
+        // LocalCopyStore.MaxCacheBytes is 314,572,800 bytes (300 MiB).
+        LocalCopies = new LocalCopyStore(FileSystems, CacheDirectory, LocalCopyStore.MaxCacheBytes);
         Stream = new MediaStreamServer(FileSystems, Log);
     }
 
