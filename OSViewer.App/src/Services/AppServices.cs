@@ -141,8 +141,7 @@ public sealed partial class AppServices : IDisposable
 
     private static void OnUi(Action action)
     {
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
-        dispatcher?.BeginInvoke(action);
+        System.Windows.Application.Current?.Dispatcher?.BeginInvoke(action);
     }
 
     public string DataDirectory { get; }
