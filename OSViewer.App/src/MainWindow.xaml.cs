@@ -128,10 +128,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>A short message at the bottom; the player shows it over the video while it is the page.</summary>
-    public void Toast(string message, bool persist = false)
+    public void Toast(string message, bool longer = false)
     {
-        if (CurrentPage is PlayerView player && player.ShowToast(message, persist)) return;
-        ToastView.Show(message, persist);
+        if (CurrentPage is PlayerView player && player.ShowToast(message, longer)) return;
+        ToastView.Show(message, longer);
     }
 
     /// <summary>

@@ -109,7 +109,7 @@ internal sealed class AiSetupWizard(AiClientFactory ai, CancellationToken ct)
             // again.
             if (string.IsNullOrWhiteSpace(pasted) || ct.IsCancellationRequested) return null;
             pasted = pasted.Trim();
-            Window.Toast(Loc.Get("wizard_connecting"), persist: false);
+            Window.Toast(Loc.Get("wizard_connecting"), longer: false);
             IReadOnlyList<string> models;
             try { models = await ai.ModelsAsync(AiVendor.SelfHosted, pasted, "", ModelUse.OneStep, ct); }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { return null; }
@@ -168,7 +168,7 @@ internal sealed class AiSetupWizard(AiClientFactory ai, CancellationToken ct)
     /// <summary>Sends a moment of silence as speech and sees whether the server takes it.</summary>
     private async Task<LiveSubtitleSettings?> DetectHearing(string url, string model)
     {
-        Window.Toast(Loc.Get("wizard_checking"), persist: false);
+        Window.Toast(Loc.Get("wizard_checking"), longer: false);
         LiveSubtitleSettings draft = LiveSetupPlans.OneStepServer(_draft, url, model);
         bool heard;
         try
@@ -181,7 +181,7 @@ internal sealed class AiSetupWizard(AiClientFactory ai, CancellationToken ct)
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { return null; }
         catch { heard = false; }
-        Window.Toast(Loc.Get(heard ? "wizard_hears_detected" : "wizard_hears_not_detected"), persist: false);
+        Window.Toast(Loc.Get(heard ? "wizard_hears_detected" : "wizard_hears_not_detected"), longer: false);
         // The result is shown first, then the matching plan is applied with the same address and
         // model.
         return heard ? await UseOneStepServer(url, model) : await UseTranslationServer(url, model);

@@ -331,7 +331,7 @@ public sealed class SettingsView : UserControl, IPage
                                      or IOException)
         {
             Services.Log("register associations: " + ex.Message);
-            Opener.Window.Toast(Loc.Get("pc_settings_register_failed"), persist: false);
+            Opener.Window.Toast(Loc.Get("pc_settings_register_failed"), longer: false);
             return false;
         }
     }
@@ -366,7 +366,7 @@ public sealed class SettingsView : UserControl, IPage
         if (!SafeIsRegistered())
         {
             if (TryRegister())
-                Opener.Window.Toast(Loc.Get("pc_settings_registered_toast"), persist: false);
+                Opener.Window.Toast(Loc.Get("pc_settings_registered_toast"), longer: false);
             Render();
             return;
         }
@@ -388,7 +388,7 @@ public sealed class SettingsView : UserControl, IPage
                                       or IOException)
         {
             Services.Log("unregister associations: " + ex.Message);
-            Opener.Window.Toast(Loc.Get("pc_settings_register_failed"), persist: false);
+            Opener.Window.Toast(Loc.Get("pc_settings_register_failed"), longer: false);
         }
         Render();
     }
@@ -668,7 +668,7 @@ public sealed class SettingsView : UserControl, IPage
             cleared = false;
         }
         Opener.Window.Toast(Loc.Get(cleared ? "cache_cleared" : "pc_settings_cache_clear_failed"),
-            persist: false);
+            longer: false);
         // Measured again so the row shows the new size. After a failed clear it shows what is
         // left.
         await MeasureCacheAsync();
