@@ -176,7 +176,7 @@ internal sealed class AiSetupWizard(AiClientFactory ai, CancellationToken ct)
             // One second of silence, 16000 samples at 16000 Hz, is sent as speech. Any failure
             // other than our own cancellation counts as "does not hear". A cancel ends the wizard
             // instead of falling through to the translation path.
-            await ai.SpeechTranslator(draft).TranslateAsync(Wav.Of(new short[16000], 16000), [], draft.EffectiveTargetLanguage(Loc.SystemCulture), ct);
+            await ai.SpeechTranslator(draft).TranslateAsync(Wav.Of(new short[SpeechChunker.SampleRate], SpeechChunker.SampleRate), [], draft.EffectiveTargetLanguage(Loc.SystemCulture), ct);
             heard = true;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { return null; }

@@ -247,7 +247,7 @@ public sealed class LiveSubtitleSettingsView : UserControl, IPage
         Render();
 
         string target = config.EffectiveTargetLanguage(Loc.SystemCulture);
-        byte[] silence = Wav.Of(new short[16000], 16000); // a second of silence - only the path is on trial
+        byte[] silence = Wav.Of(new short[SpeechChunker.SampleRate], SpeechChunker.SampleRate); // a second of silence - only the path is on trial
         string result;
         bool ok;
         try
