@@ -402,7 +402,7 @@ public sealed class SettingsView : UserControl, IPage
     // were; only the rows show words.
     private static string EncodingLabel(string value) => value switch
     {
-        "auto" => Loc.Get("encoding_auto"),
+        AppSettings.EncodingAuto => Loc.Get("encoding_auto"),
         _      => value,
     };
 
@@ -586,7 +586,7 @@ public sealed class SettingsView : UserControl, IPage
             {
                 Services.Settings.Update(s => s with
                 {
-                    Picture = row.Set(s.Picture, Math.Clamp(row.Get(s.Picture) + delta, -5, 5)),
+                    Picture = row.Set(s.Picture, Math.Clamp(row.Get(s.Picture) + delta, PictureAdjustment.Min, PictureAdjustment.Max)),
                 });
                 Refresh();
             }
