@@ -479,14 +479,14 @@ public partial class ImageView : UserControl, IPage
         // Stretch="Uniform" already fits the upright image at baseScale. When turned 90 or 270
         // degrees the extents swap, so the factor is the turned fit over the upright fit. Example:
         // view 1600x900, image 1200x800 gives 1.125 and 0.75, so a factor of 0.667.
-        var rotation = (_rotation % 180 == 0 ? 1.0 : Math.Min(viewW / imageH, viewH / imageW) / baseScale) * _zoom;
-        PictureScale.ScaleX = rotation;
-        PictureScale.ScaleY = rotation;
+        var scale = (_rotation % 180 == 0 ? 1.0 : Math.Min(viewW / imageH, viewH / imageW) / baseScale) * _zoom;
+        PictureScale.ScaleX = scale;
+        PictureScale.ScaleY = scale;
         PictureRotate.Angle = _rotation;
 
         // Panning is allowed only while it would fill the viewport.
-        var shownWidth = (_rotation % 180 == 0 ? imageW : imageH) * baseScale * rotation;
-        var shownHeight = (_rotation % 180 == 0 ? imageH : imageW) * baseScale * rotation;
+        var shownWidth = (_rotation % 180 == 0 ? imageW : imageH) * baseScale * scale;
+        var shownHeight = (_rotation % 180 == 0 ? imageH : imageW) * baseScale * scale;
         // Half the overflow each way. An image shown 3200 wide in a 1600 view may pan 800 either
         // side; one narrower than the view may not pan at all.
         var limitX = Math.Max(0, (shownWidth - viewW) / 2);
