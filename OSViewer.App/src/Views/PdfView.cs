@@ -228,7 +228,7 @@ public partial class PdfView : UserControl, IPage
         // viewport. Both sizes have a floor of 100 DIP.
         var height = Math.Max(100, viewportHeight - m.Top - PageGap);
         // The margin is the top of page one; every page's own top is cumulative.
-        var topMargin = m.Top;
+        var nextTop = m.Top;
         foreach (var slot in _slots)
         {
             // Fit page takes the narrower of full width and the width at which the page's height
@@ -237,8 +237,8 @@ public partial class PdfView : UserControl, IPage
             w *= _zoom;
             slot.Frame.Width = w;
             slot.Frame.Height = w * slot.Aspect;
-            slot.Top = topMargin;
-            topMargin += slot.Frame.Height + PageGap;
+            slot.Top = nextTop;
+            nextTop += slot.Frame.Height + PageGap;
         }
         // Measure the resized pages before scrolling to the target.
         Pages.UpdateLayout();
@@ -266,10 +266,10 @@ public partial class PdfView : UserControl, IPage
         // Slots stay in place whether or not their pixels are resident, so the
         // scroll bar reflects the whole document. Pixels are kept only for the
         // visible pages and two on either side.
-        var keep0 = Math.Max(0, first - 2);
-        var keep1 = Math.Min(_slots.Length - 1, last + 2);
+        var keepFirst = Math.Max(0, first - 2);
+        var keepLast = Math.Min(_slots.Length - 1, last + 2);
         foreach (var slot in _slots)
-            if ((slot.Index < keep0 || slot.Index > keep1) && slot.RenderedWidth > 0) Release(slot);
+            if ((slot.Index < keepFirst || slot.Index > keepLast) && slot.RenderedWidth > 0) Release(slot);
 
         _ = PumpAsync();
     }
