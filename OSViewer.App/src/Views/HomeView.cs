@@ -55,9 +55,9 @@ public sealed class HomeView : UserControl, IPage
 		page.Children.Add(_recent);
 
 		// Sources.
-		var header2 = new TextBlock { Style = (Style)FindResource("Text.SectionStyle") };
-		header2.SetResourceReference(TextBlock.TextProperty, "home_sources");
-		page.Children.Add(header2);
+		var sourcesTitle = new TextBlock { Style = (Style)FindResource("Text.SectionStyle") };
+		sourcesTitle.SetResourceReference(TextBlock.TextProperty, "home_sources");
+		page.Children.Add(sourcesTitle);
 		page.Children.Add(_sources);
 
 		Content = new ScrollViewer
@@ -362,13 +362,12 @@ public sealed class HomeView : UserControl, IPage
 				break;
 			case "action_delete":
 			{
-				Source deleted = source;
 				if (await dialogs.ConfirmAsync(
-					Describe.SourceTitle(deleted),
-					Loc.Format("source_delete_confirm", Describe.SourceTitle(deleted)),
+					Describe.SourceTitle(source),
+					Loc.Format("source_delete_confirm", Describe.SourceTitle(source)),
 					Loc.Get("action_delete")))
 				{
-					Services.SourceUseCases.Remove(deleted);
+					Services.SourceUseCases.Remove(source);
 					// Recent cards for a removed source are dropped, because RenderRecent skips
 					// ids that Find no longer resolves.
 					RenderRecent();
