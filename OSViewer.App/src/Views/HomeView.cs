@@ -70,7 +70,7 @@ public sealed class HomeView : UserControl, IPage
 		// The handler is kept in a field so OnHidden and OnClosed can remove the same delegate
 		// instance. BeginInvoke queues the re-render on this view's dispatcher, whichever thread
 		// raises Changed.
-		_onSourcesChanged = () => Dispatcher.BeginInvoke((Action)RenderSources);
+		_onSourcesChanged = () => Dispatcher.BeginInvoke(RenderSources);
 	}
 
 	public void OnShown()
