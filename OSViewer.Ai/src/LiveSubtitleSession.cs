@@ -662,7 +662,7 @@ public sealed class LiveSubtitleSession : IAsyncDisposable
         // Film milliseconds become a sample index at 16 samples per millisecond, clamped to the
         // chunk. For a chunk starting at 2_000_000 µs, 2500 ms gives (2_500_000 - 2_000_000) *
         // 16_000 / 1_000_000 = 8000. Multiplying before dividing keeps sub-millisecond offsets.
-        long SampleAt(long ms) => Math.Clamp((ms * 1000 - chunk.StartUs) * 16_000 / 1_000_000, 0, chunk.Samples.Length);
+        long SampleAt(long ms) => Math.Clamp((ms * 1000 - chunk.StartUs) * SpeechChunker.SampleRate / 1_000_000, 0, chunk.Samples.Length);
 
         var from = (int)SampleAt(startMs);
         var to = (int)SampleAt(endMs);
@@ -676,7 +676,7 @@ public sealed class LiveSubtitleSession : IAsyncDisposable
     {
         var started = _time.GetTimestamp();
         var recent = PreviousOf(chunk.StartMs).Select(h => h.Text).ToList();
-        var translated = await translator.TranslateAsync(Wav.Of(chunk.Samples, 16_000), recent, _target, ct).ConfigureAwait(false);
+        var translated = await translator.TranslateAsync(Wav.Of(chunk.Samples, SpeechChunker.SampleRate), recent, _target, ct).ConfigureAwait(false);
 
         // A non-speech result is not an error, so the span stays recorded and this sound is not
         // sent again.
@@ -703,7 +703,7 @@ public sealed class LiveSubtitleSession : IAsyncDisposable
         var endMs = chunk.EndMs;
 
         var heard = _time.GetTimestamp();
-        var wav = Wav.Of(chunk.Samples, 16_000);
+        var wav = Wav.Of(chunk.Samples, SpeechChunker.SampleRate);
         var transcript = await recognizer.TranscribeAsync(wav, language: null, ct).ConfigureAwait(false);
 
         var now = _time.GetTimestamp();
