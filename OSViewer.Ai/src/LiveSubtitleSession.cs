@@ -674,7 +674,6 @@ public sealed class LiveSubtitleSession : IAsyncDisposable
 
     private async Task OneStepAsync(SpeechChunk chunk, ISpeechTranslator translator, StrongBox<bool> added, CancellationToken ct)
     {
-        var started = _time.GetTimestamp();
         var recent = PreviousOf(chunk.StartMs).Select(h => h.Text).ToList();
         var translated = await translator.TranslateAsync(Wav.Of(chunk.Samples, SpeechChunker.SampleRate), recent, _target, ct).ConfigureAwait(false);
 
@@ -702,11 +701,9 @@ public sealed class LiveSubtitleSession : IAsyncDisposable
         var startMs = chunk.StartMs;
         var endMs = chunk.EndMs;
 
-        var heard = _time.GetTimestamp();
         var wav = Wav.Of(chunk.Samples, SpeechChunker.SampleRate);
         var transcript = await recognizer.TranscribeAsync(wav, language: null, ct).ConfigureAwait(false);
 
-        var now = _time.GetTimestamp();
         // Segment times are relative to the piece. A segment at 1_200–3_500 in a piece starting at
         // 40_000 becomes 41_200–43_500, with the end capped at the piece end.
         Line[] lines = transcript.Segments.Count > 0
