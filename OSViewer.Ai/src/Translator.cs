@@ -80,7 +80,7 @@ internal sealed class ChatSpeechTranslator : ISpeechTranslator
         {
             // This endpoint answers both words and audio; ask for words.
             // A local one answers audio too and does not know the field.
-            payload["modalities"] = new JsonArray((JsonNode)"text");
+            payload["modalities"] = new JsonArray("text");
         }
 
         using var request = AiHttp.BearerIfAny(AiHttp.Post(@base + "/chat/completions", payload), apiKey);
