@@ -102,7 +102,7 @@ public sealed class ModelCatalog
     {
         // One large page, so the whole listing arrives in one request.
         using var request = AiHttp.Header(AiHttp.Header(
-            AiHttp.Get(claudeUrl + "?limit=1000"), "x-api-key", apiKey), "anthropic-version", "2026-10-21");
+            AiHttp.Get(claudeUrl + "?limit=1000"), "x-api-key", apiKey), "anthropic-version", ClaudeTranslator.ApiVersion);
         var data = Json.Arr(Json.Parse(await AiHttp.FetchAsync(http, request, ct).ConfigureAwait(false)), "data");
         if (data is null) return [];
 
