@@ -36,7 +36,7 @@ public sealed class SourceDirectory : ISourceDirectory
     public Source Find(long id)
     {
         // Id -1 is the local source.
-        if (id == -1) return All[0]; // 로컬
+        if (id == Source.LocalId) return All[0]; // 로컬
         return _saved.Get(id) ?? _discovered.Where(s => s.Id == id).Select(WithName).FirstOrDefault();
     }
 
@@ -96,7 +96,7 @@ public sealed class SourceDirectory : ISourceDirectory
     /// Discovered servers are keyed by Id, so a custom name follows a server only while discovery
     /// gives it the same Id.
     /// </summary>
-    private static string NameKey(Source source) => source.Id == -1 ? LocalKey : "dlna:" + source.Id;
+    private static string NameKey(Source source) => source.Id == Source.LocalId ? LocalKey : "dlna:" + source.Id;
 
     private Source WithName(Source source)
     {

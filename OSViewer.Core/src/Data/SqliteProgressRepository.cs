@@ -67,7 +67,7 @@ WHERE (duration <= 0 OR position < duration * $f)
   AND position >= CASE WHEN kind IN ('Video','Audio') THEN $min ELSE 1 END
 ORDER BY updated_at DESC LIMIT $limit
 """, static r => Map(r) is { IsResumable: true } row ? row : null,
-        ("$f", 0.95), ("$min", 10_000L), ("$limit", limit));
+        ("$f", PlaybackProgress.FinishedFraction), ("$min", PlaybackProgress.MinResumeMs), ("$limit", limit));
 
     public IReadOnlyDictionary<string, PlaybackProgress> ForFiles(long sourceId, IEnumerable<string> paths)
     {

@@ -13,8 +13,7 @@ public sealed record AppSettings
     public const string EncodingAuto = "auto";
 
     /// <summary>
-    /// These repeat the first two SubtitleColors entries, so a change to either list must be
-    /// mirrored here.
+    /// The first two SubtitleColors entries, by name.
     /// </summary>
     public const uint ColorWhite = 0xFFFFFFFF;
     public const uint ColorYellow = 0xFFFFE14D;
@@ -36,7 +35,7 @@ public sealed record AppSettings
     ];
 
     /// <summary>Subtitle text colors to choose from (white, yellow, light blue, light green).</summary>
-    public static readonly IReadOnlyList<uint> SubtitleColors = [0xFFFFFFFF, 0xFFFFE14D, 0xFF7CE0FF, 0xFF9DFF9D];
+    public static readonly IReadOnlyList<uint> SubtitleColors = [ColorWhite, ColorYellow, 0xFF7CE0FF, 0xFF9DFF9D];
 
     /// <summary>
     /// Unlike SelectableEncodings this list has no auto entry, so one of these names is always in

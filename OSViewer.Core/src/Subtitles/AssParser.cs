@@ -28,7 +28,7 @@ public static class AssParser {
         var format = DefaultFormat;
         var cues = new List<SubtitleCue>();
         using var reader = new StringReader(text);
-        while (reader.ReadLine() is { } line && cues.Count < 50_000) {
+        while (reader.ReadLine() is { } line && cues.Count < SubtitleHtml.MaxCues) {
             var trimmed = line.Trim();
             // Any section header resets the state; only lines under [Events] are read.
             if (trimmed.StartsWith('[')) { inEvents = trimmed.Equals("[Events]", StringComparison.OrdinalIgnoreCase); continue; }
@@ -45,7 +45,7 @@ public static class AssParser {
             var end = ParseTime(At(fields, Array.IndexOf(format, "end")));
             var raw = At(fields, Array.IndexOf(format, "text"));
             if (start is null || end is null || raw is null) continue;
-            var html = Convert(raw.Length > 4096 ? raw[..4096] : raw);
+            var html = Convert(raw.Length > SubtitleHtml.MaxCueChars ? raw[..SubtitleHtml.MaxCueChars] : raw);
             // Cues with zero or negative duration or blank text are dropped.
             if (end > start && !SubtitleHtml.IsBlank(html)) cues.Add(new SubtitleCue(start.Value, end.Value, html));
         }

@@ -48,7 +48,7 @@ public static class SamiParser {
         var displayClass = new Dictionary<string, string>();
         var total = 0;
         for (var i = 0; i < syncs.Count; i++) {
-            if (i >= MaxSyncs || total >= 50_000) break;
+            if (i >= MaxSyncs || total >= SubtitleHtml.MaxCues) break;
             var sync = syncs[i];
             // A SYNC without a usable Start opens and closes nothing, but still ends the previous
             // SYNC's block.
@@ -74,7 +74,7 @@ public static class SamiParser {
                     list.Add(new SubtitleCue(prev.At, start, prev.Html));
                     total++;
                 }
-                var clean = SubtitleHtml.Sanitize(id.Length > 4096 ? id[..4096] : id, false);
+                var clean = SubtitleHtml.Sanitize(id.Length > SubtitleHtml.MaxCueChars ? id[..SubtitleHtml.MaxCueChars] : id, false);
                 // A blank paragraph leaves the class with no open cue, so it only ends the
                 // previous one.
                 if (!SubtitleHtml.IsBlank(clean)) open[key] = (start, clean);
