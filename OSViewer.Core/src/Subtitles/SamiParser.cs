@@ -56,7 +56,7 @@ public static class SamiParser {
             // Max keeps the range from going backwards when a SYNC lies after </body; the block is
             // then empty.
             var end = Math.Max(i + 1 < syncs.Count ? syncs[i + 1].Begin : bodyEnd, sync.End);
-            foreach (var (css, id) in Paragraphs(text[sync.End..end])) {
+            foreach (var (css, html) in Paragraphs(text[sync.End..end])) {
                 var key = css.ToLowerInvariant();
                 if (!displayClass.ContainsKey(key)) {
                     // Paragraphs of a seventeenth or later distinct class are ignored; classes
@@ -74,7 +74,7 @@ public static class SamiParser {
                     list.Add(new SubtitleCue(prev.At, start, prev.Html));
                     total++;
                 }
-                var clean = SubtitleHtml.Sanitize(id.Length > SubtitleHtml.MaxCueChars ? id[..SubtitleHtml.MaxCueChars] : id, false);
+                var clean = SubtitleHtml.Sanitize(html.Length > SubtitleHtml.MaxCueChars ? html[..SubtitleHtml.MaxCueChars] : html, false);
                 // A blank paragraph leaves the class with no open cue, so it only ends the
                 // previous one.
                 if (!SubtitleHtml.IsBlank(clean)) open[key] = (start, clean);
@@ -90,13 +90,13 @@ public static class SamiParser {
         var nonEmpty = keyOrder.Where(k => cuesByClass[k].Count > 0).ToList();
         return nonEmpty.Select(key => {
             styles.TryGetValue(key, out var info);
-            var class0 = displayClass.GetValueOrDefault(key);
-            string? cueClass = info?.Name ?? (string.IsNullOrEmpty(class0) ? null : class0);
+            var className = displayClass.GetValueOrDefault(key);
+            string? trackName = info?.Name ?? (string.IsNullOrEmpty(className) ? null : className);
             // The class suffix is added only when there are several tracks, e.g. "Movie
             // (English)".
-            var cueLabel = nonEmpty.Count > 1 && cueClass is not null ? $"{label} ({cueClass})" : label;
-            return new SubtitleTrack(cueLabel, cuesByClass[key],
-                info?.Language ?? (string.IsNullOrEmpty(class0) ? null : class0), null);
+            var trackLabel = nonEmpty.Count > 1 && trackName is not null ? $"{label} ({trackName})" : label;
+            return new SubtitleTrack(trackLabel, cuesByClass[key],
+                info?.Language ?? (string.IsNullOrEmpty(className) ? null : className), null);
         }).ToList();
     }
 

@@ -119,10 +119,10 @@ public static class SubtitleHtml
         if (position < input.Length && input[position] == '/') position = SkipSpaces(input, position + 1);
         if (position >= input.Length || !char.IsAsciiLetter(input[position])) return -1;
         // Tag name is at most 16 ASCII letters or digits.
-        for (var length = position; position < input.Length && position - length < MaxTagName && char.IsAsciiLetterOrDigit(input[position]); position++) { }
+        for (var nameStart = position; position < input.Length && position - nameStart < MaxTagName && char.IsAsciiLetterOrDigit(input[position]); position++) { }
         // Attributes run at most 512 chars, stopping at '>' or at a nested '<'; if no '>' follows,
         // the '<' is escaped. "<b>" at 0 returns 3.
-        for (var length = position; position < input.Length && position - length < MaxTagAttribute && input[position] != '>' && input[position] != '<'; position++) { }
+        for (var attributesStart = position; position < input.Length && position - attributesStart < MaxTagAttribute && input[position] != '>' && input[position] != '<'; position++) { }
         return position < input.Length && input[position] == '>' ? position + 1 : -1;
     }
 
@@ -143,10 +143,10 @@ public static class SubtitleHtml
         else
         {
             if (!char.IsAsciiLetter(input[position])) return -1;
-            var length = position;
+            var nameStart = position;
             position++;
-            while (position < input.Length && position - length < 32 && char.IsAsciiLetterOrDigit(input[position])) position++;
-            if (position - length < 2) return -1; // no HTML entity is one letter
+            while (position < input.Length && position - nameStart < 32 && char.IsAsciiLetterOrDigit(input[position])) position++;
+            if (position - nameStart < 2) return -1; // no HTML entity is one letter
         }
         // The entity needs its ';': "&lt;" at 0 returns 4, while "&lt" returns -1 and its '&'
         // becomes "&amp;".
