@@ -9,8 +9,8 @@ using System.Text;
 namespace OSViewer.Remote.Ftp;
 
 /// <summary>
-/// The FTP client (BACKEND.md §4.1). One control connection for browsing,
-/// opened lazily; every open file gets its own connection (§4.1.2) — a data
+/// The FTP client. One control connection for browsing,
+/// opened lazily; every open file gets its own connection — a data
 /// transfer cannot be multiplexed on the control channel, and parallel opens
 /// are the point of the per-file connections.
 ///
@@ -39,7 +39,7 @@ public sealed partial class FtpFileSystem : IFileSystem
         Root = new FileEntry(segments.Count > 0 ? segments[^1] : source.DisplayName, path, true, -1, 0, null, false);
     }
 
-    /// <summary>The chosen conversion scheme, if the source names one (LOGIC.md §3.6.1).</summary>
+    /// <summary>The chosen conversion scheme, if the source names one.</summary>
     internal static Encoding? EncodingOf(Source source)
     {
         // With no encoding key this is null, and connections fall back to UTF-8.
@@ -49,7 +49,7 @@ public sealed partial class FtpFileSystem : IFileSystem
 
     public async Task<IReadOnlyList<FileEntry>> ListAsync(FileEntry directory, CancellationToken ct = default)
     {
-        // Serialized like an SMB tree (§2.1): one control connection carries
+        // Serialized like an SMB tree: one control connection carries
         // only one exchange at a time.
         await _browse.WaitAsync(ct).ConfigureAwait(false);
         try
@@ -136,7 +136,7 @@ public sealed partial class FtpFileSystem : IFileSystem
         catch (Exception e)
         {
             // The data transfer failed, so the control connection is out of
-            // step with the server (§4.1.2): this one is not kept.
+            // step with the server: this one is not kept.
             Disconnect(client);
             // The client is already freed; a cancellation is rethrown as is, anything else is
             // mapped.
@@ -176,7 +176,7 @@ public sealed partial class FtpFileSystem : IFileSystem
         if (_closed)
         {
             // Disposed while this was being assembled; it is not to outlive
-            // the source (BACKEND.md §4.1.2).
+            // the source.
             _browser = null;
             Disconnect(client);
             throw new SourceException(FailureReason.ConnectionLost, "Connection closed");
@@ -256,7 +256,7 @@ public sealed partial class FtpFileSystem : IFileSystem
 
     /// <summary>
     /// Runs the operation, repeating it once on a freshly opened connection
-    /// when the connection is found to have gone away (BACKEND.md §6.2).
+    /// when the connection is found to have gone away.
     /// </summary>
     private async Task<T> WithReconnect<T>(Func<Task<T>> block, CancellationToken ct)
     {
@@ -342,7 +342,7 @@ public sealed partial class FtpFileSystem : IFileSystem
     }
 
     /// <summary>
-    /// A failing command's reason, read from its reply code (BACKEND.md §6.3):
+    /// A failing command's reason, read from its reply code:
     /// 550 is "file not found", 530 "not logged in", 421 "service not
     /// available to you" — everything else is a failure like any other.
     /// </summary>
@@ -355,7 +355,7 @@ public sealed partial class FtpFileSystem : IFileSystem
     };
 
     /// <summary>
-    /// A data transfer whose handle is gone with it (§4.1.2): disposing the
+    /// A data transfer whose handle is gone with it: disposing the
     /// stream closes the data connection rather than draining it over the
     /// network, and the control connection with it.
     /// </summary>
