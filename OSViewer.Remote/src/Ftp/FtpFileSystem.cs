@@ -105,8 +105,7 @@ public sealed partial class FtpFileSystem : IFileSystem
                     }
                 }
 
-                // The cast makes the lambda's T the read-only interface that ListAsync returns.
-                return (IReadOnlyList<FileEntry>)entries;
+                return entries;
             }, ct).ConfigureAwait(false);
         }
         finally

@@ -154,13 +154,12 @@ public sealed class SftpFileSystem : IFileSystem
             PreferKnownKeyType(connection);
 
             SftpClient fresh = new(connection) { KeepAliveInterval = KeepAlive, OperationTimeout = OperationTimeout };
-            SftpClient candidate = fresh;
             fresh.HostKeyReceived += (_, e) => e.CanTrust = Verify(e.HostKey);
 
             try { await fresh.ConnectAsync(ct).ConfigureAwait(false); }
             catch (Exception e)
             {
-                Disconnect(candidate);
+                Disconnect(fresh);
                 // Reported as a mismatch only when Verify refused a key during this attempt;
                 // cancellation keeps its own exception type.
                 if (_rejectedHostKey is { } received && e is not OperationCanceledException)
@@ -170,7 +169,7 @@ public sealed class SftpFileSystem : IFileSystem
 
             // Dispose may have run while connecting; storing the new client after that would leave
             // it open with nothing to dispose it.
-            if (_closed) { Disconnect(candidate); throw new SourceException(FailureReason.ConnectionLost, "Connection closed"); }
+            if (_closed) { Disconnect(fresh); throw new SourceException(FailureReason.ConnectionLost, "Connection closed"); }
             // Set from the first successful connection only, so "~" keeps meaning the same folder
             // across reconnects.
             _home ??= fresh.WorkingDirectory;

@@ -65,8 +65,7 @@ public sealed partial class SmbFileSystem : IFileSystem
             Check(_browse, status, directory.Path);
             try
             {
-                var pattern = "*";
-                status = share.QueryDirectory(out var infos, handle, pattern, FileInformationClass.FileDirectoryInformation);
+                status = share.QueryDirectory(out var infos, handle, "*", FileInformationClass.FileDirectoryInformation);
                 // Some servers have nothing and report it as an error rather than an empty list.
                 if (status != NTStatus.STATUS_NO_MORE_FILES) Check(_browse, status, directory.Path);
                 var results = new List<FileEntry>();
