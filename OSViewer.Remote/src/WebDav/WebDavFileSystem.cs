@@ -98,7 +98,7 @@ public sealed class WebDavFileSystem : IFileSystem, IDisposable
         // An out-of-the-box NAS serves WebDAV over plain HTTP, so an http:// address is accepted —
         // but credentials over it go only where the connect callback below finds a home-network
         // address.
-        var viaProxy = scheme == "http" && _auth.HasCredentials;
+        var credentialsOverHttp = scheme == "http" && _auth.HasCredentials;
         _handler = new SocketsHttpHandler
         {
             ConnectTimeout = TimeSpan.FromSeconds(15),
@@ -106,14 +106,14 @@ public sealed class WebDavFileSystem : IFileSystem, IDisposable
             AllowAutoRedirect = false,
             UseCookies = false,
             // A proxy in the environment would otherwise receive credentials for the home LAN.
-            UseProxy = !viaProxy,
+            UseProxy = !credentialsOverHttp,
             // Off, so what ReadAsStreamAsync hands over is the body's own bytes, counted by the
             // limits below.
             AutomaticDecompression = DecompressionMethods.None,
         };
         _handler.SslOptions.RemoteCertificateValidationCallback =
             (_, certificate, _, errors) => _tls.Validate(certificate, errors);
-        if (viaProxy) _handler.ConnectCallback = GuardedConnectAsync;
+        if (credentialsOverHttp) _handler.ConnectCallback = GuardedConnectAsync;
         // The handler is disposed with the client, so Dispose releases both.
         _http = new HttpClient(_handler, disposeHandler: true)
         {
