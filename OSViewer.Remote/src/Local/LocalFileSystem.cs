@@ -160,7 +160,7 @@ public sealed partial class LocalFileSystem : IFileSystem
         catch (UnauthorizedAccessException e) { throw new SourceException(FailureReason.AccessDenied, path, e); }
         catch (Exception e) when (e is IOException or System.Security.SecurityException)
         {
-            // An I/O error on a directory that still exists is reported as Permission. Only a
+            // An I/O error on a directory that still exists is reported as AccessDenied. Only a
             // vanished directory becomes NotFound.
             throw new SourceException(Directory.Exists(path) ? FailureReason.AccessDenied : FailureReason.NotFound, path, e);
         }
