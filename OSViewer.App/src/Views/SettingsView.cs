@@ -257,18 +257,18 @@ public sealed class SettingsView : UserControl, IPage
     private static string LanguageLabel(string tag)
     {
         if (string.IsNullOrEmpty(tag)) return Loc.Get("language_system");
-        // A tag missing from Loc.Supported gives a default tuple whose Item2 is null, so the raw
+        // A tag missing from Loc.Supported gives a default tuple whose Name is null, so the raw
         // tag is shown instead.
-        return Loc.Supported.FirstOrDefault(l => l.Item1 == tag).Item2 ?? tag;
+        return Loc.Supported.FirstOrDefault(l => l.Tag == tag).Name ?? tag;
     }
 
     private async Task ChooseLanguage()
     {
         var current = Settings.Language;
         var tags = new List<string> { "" };
-        tags.AddRange(Loc.Supported.Select(l => l.Item1));
+        tags.AddRange(Loc.Supported.Select(l => l.Tag));
         var labels = new List<string> { Loc.Get("language_system") };
-        labels.AddRange(Loc.Supported.Select(l => l.Item2));
+        labels.AddRange(Loc.Supported.Select(l => l.Name));
 
         // A cancelled dialog (null), or picking the current language again, returns without saving
         // anything.
