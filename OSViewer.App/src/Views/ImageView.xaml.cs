@@ -175,14 +175,14 @@ public partial class ImageView : UserControl, IPage
 
         if (selection is null)
             StatusBox.Visibility = Visibility.Collapsed;
-        _images = playlist.Items;
+        _images = playlist.Files;
 
         // A page not on screen only records the start index; OnShown shows it.
         if (ReferenceEquals(Opener.Window.CurrentPage, this))
-            Show(playlist.StartIndex);
+            Show(playlist.FileIndex);
         else
         {
-            _index = playlist.StartIndex;
+            _index = playlist.FileIndex;
             _resumeOnShown = true;
         }
     }

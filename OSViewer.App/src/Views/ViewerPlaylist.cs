@@ -14,10 +14,6 @@ namespace OSViewer.App.Views;
 public sealed record ViewerPlaylist(IReadOnlyList<FileEntry> Directory, IReadOnlyList<FileEntry> Files,
     int FileIndex, int VideoCount)
 {
-    public IReadOnlyList<FileEntry> Items => Files;
-
-    public int StartIndex => FileIndex;
-
     /// <summary>A folder's entries as the source lists them. Getting the connection can block, so it
     /// runs off the calling thread.</summary>
     public static Task<IReadOnlyList<FileEntry>> ListRawAsync(IFileSystemProvider fileSystems, Source source,
