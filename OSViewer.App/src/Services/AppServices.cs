@@ -109,7 +109,6 @@ public sealed partial class AppServices : IDisposable
         directory = new SourceDirectory(Sources, _factory.Discovery,
             new JsonNameStore(Path.Combine(DataDirectory, "names.json"), logSettings));
         Directory = directory;
-        // ThumbnailStore.MaxBytes is 209,715,200 bytes (200 MiB).
         var thumbnails = new ThumbnailStore(Path.Combine(DataDirectory, "thumbnails"), ThumbnailStore.MaxBytes,
             ThumbnailStore.MaxFiles);
         // A crash strands its in-flight capture here forever, full size, and
@@ -128,7 +127,6 @@ public sealed partial class AppServices : IDisposable
         TextDecoding = new CultureTextDecoding(() => Loc.SystemCulture);
         Subtitles = new SubtitleLoader(FileSystems, TextDecoding, () => Loc.SystemCulture);
         ReadText = new ReadTextUseCase(FileSystems, TextDecoding, Settings);
-        // LocalCopyStore.MaxCacheBytes is 314,572,800 bytes (300 MiB).
         LocalCopies = new LocalCopyStore(FileSystems, CacheDirectory, LocalCopyStore.MaxCacheBytes);
         Stream = new MediaStreamServer(FileSystems, Log);
     }
